@@ -401,7 +401,7 @@ internal class PlugIn_SE_Library
 					// The greedy pattern takes everything from the first "{" to the last "}" on a
 					// line. The JSON body must fit inside that single Receive.
 					var reg = new Regex(@"(\{.*})", RegexOptions.Multiline);
-					Match m = reg.Match(recStr);
+					System.Text.RegularExpressions.Match m = reg.Match(recStr);
 
 					if (m.Success)
 					{

@@ -1,9 +1,7 @@
-using MLSLib.controller;
 using System;
 using DataObjects;
 using GeniusSports.Logging;
 using GeniusSports.Logging.Log4Net;
-using GeniusSports.LiveStats.DataWarehouse.DataContracts;
 using GeniusSports.LiveStats.DataWarehouse.LiveStream;
 using GeniusSports.LiveStats.DataWarehouse.LiveStream.Client;
 using log4net;
@@ -13,7 +11,6 @@ using log4net.Repository.Hierarchy;
 using log4net.Repository;
 using log4net.Appender;
 using System.Collections.Generic;
-using GeniusSports.LiveStats.DataWarehouse.Api.Providers;
 using Code;
 using GeniusSports.LiveStats.DataWarehouse.LiveStream.Client.DataContracts;
 

@@ -9,7 +9,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using System.Net;
-using InArenaServer.Code;
+using Code;
 using DataObjects;
 using log4net;
 using log4net.Appender;
@@ -94,8 +94,8 @@ namespace InArenaServer
 
                 WDirectory = Arguments[1];
 
-                Settings_FName = WDirectory + "\\ServerParams.ini";
-                Server_LogFolder = WDirectory + "\\IAServerLogs\\"; ;
+                Settings_FName = WDirectory + "/ServerParams.ini";
+                Server_LogFolder = WDirectory + "/IAServerLogs/"; ;
             }
             else
             {
@@ -115,7 +115,7 @@ namespace InArenaServer
                     if (Server_Boot())
                     {
                         Server_Logger.Info("Server boot completed");
-                        Server_Logger.InfoFormat("Running as {0}", WindowsIdentity.GetCurrent().Name);
+                        Server_Logger.InfoFormat("Running as {0}", Environment.UserName);
                         Server_Loop();
                     }
                     else

@@ -790,6 +790,7 @@ namespace DataObjects
 	{
 		INSERT,
 		DELETE,
+		MODIFYQUALIFIER = 2,
 		/// <summary>
 		/// The numeric values are fixed: INSERT is 0, DELETE is 1 and MODIFY is 3, and no member
 		/// has the value 2. Code that stores or sends these as numbers depends on these values

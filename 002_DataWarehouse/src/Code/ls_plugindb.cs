@@ -138,7 +138,7 @@ namespace Code
             
             sQLiteConnection.Open();
 
-            if (SQLiteCommons.SQLiteCryptStatus == SQLiteCommons.SQLiteStatus.SQLiteInitialized)
+            if (SQLiteCommons.SQLiteCryptStatus == SQLiteCommons.SQLiteStatus.SQLiteUnchecked)
             {
                 sQLiteConnection.testReadValues();
             }

@@ -9,12 +9,7 @@ using log4net;
 using Newtonsoft.Json;
 using RestSharp;
 using SimpleTCP;
-using InArena_VB_PLUGIN;
 using DataObjects;
-using PlugIn_SE_PublishAPI_Library;
-using PlugIn_SE_Library;
-using Utils;
-using PlugIn_DB_Library;
 using System.Reflection;
 using System.Linq;
 
@@ -73,8 +68,8 @@ namespace InArenaPlugin
         private static int SE_LastSentMessageID = 0;
 
 
-        private static PlugIn_DB_Library.PlugIn_DB_Library DB_library = null;
-        private static PlugIn_SE_Library.PlugIn_SE_Library SE_library = null;
+        private static PlugIn_DB_Library DB_library = null;
+        private static PlugIn_SE_Library SE_library = null;
         private static PlugIn_SE_PublishAPI_Library SE_PublishAPI_library = null;
         private static PowerState state = null;
 
@@ -689,7 +684,7 @@ namespace InArenaPlugin
                 )
                 return null;
 
-            List<string> output = PlugIn_DB_Library.PlugIn_DB_Library.getLiberoInformationFromDB(ServerPluginMatch
+            List<string> output = PlugIn_DB_Library.getLiberoInformationFromDB(ServerPluginMatch
                                     , iA_Message.gameSet);
 
             return output;

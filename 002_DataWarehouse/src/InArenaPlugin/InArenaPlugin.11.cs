@@ -10,7 +10,6 @@ using log4net.Layout;
 using System.Diagnostics;
 using RestSharp;
 using GeniusSports.LiveStats.Utils;
-using GSDataLib;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using System.Data.SQLite;

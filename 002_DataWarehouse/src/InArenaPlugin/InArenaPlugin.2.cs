@@ -1,18 +1,10 @@
 using Code;
-using Code.DBlayer;
 using DataObjects;
-using GeniusSports.LiveStats.API;
-using GeniusSports.LiveStats.Core.Response;
-using GeniusSports.LiveStats.Core.Response.Statistic;
 using GeniusSports.LiveStats.DataWarehouse;
 using GeniusSports.LiveStats.Utils;
-using InServerPlugin.Code;
 using log4net;
 using Newtonsoft.Json;
 using RestSharp;
-using FENLELIO;
-using FENLELIO.Code;
-using FENLELIO.Controllers.DbLayer;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -20,7 +12,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Resources;
 using System.Runtime.Serialization.Json;
-using static Code.PrematchInfo;
+using Data = Code.PrematchInfo.Data;
 
 namespace InArenaPlugin
 {

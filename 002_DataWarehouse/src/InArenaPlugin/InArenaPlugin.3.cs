@@ -137,7 +137,7 @@ namespace InArenaPlugin
                 TempServerPluginMatch.matchInfo.match.roundNumber = matchData.matchInformation.match.roundNumber;
                 // matchType goes straight to Enum.Parse, so it must be a valid MatchType name; an
                 // empty or unknown value throws.
-                TempServerPluginMatch.matchInfo.match.matchType = (MatchType)Enum.Parse(typeof(MatchType), matchData.matchInformation.match.matchType);
+                TempServerPluginMatch.matchInfo.match.matchType = (DataObjects.MatchType)Enum.Parse(typeof(DataObjects.MatchType), matchData.matchInformation.match.matchType);
                 TempServerPluginMatch.matchInfo.match.twitterHashtag = matchData.matchInformation.match.twitterHashtag;
                 TempServerPluginMatch.matchInfo.match.externalId = matchData.matchInformation.match.externalId;
             }

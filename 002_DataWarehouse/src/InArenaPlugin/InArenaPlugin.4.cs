@@ -3,16 +3,13 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using DataObjects;
-using LSD = GeniusSports.LiveStats.DataWarehouse.LiveStatsDatabase;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Governors;
 using System.Web;
 using RestSharp;
 using SimpleTCP;
 using Newtonsoft.Json.Serialization;
 using GeniusSports.LiveStats.Core;
-using Utils;
 using GeniusSports.Logging;
 
 namespace InArenaPlugin

@@ -1,5 +1,4 @@
 using DataObjects;
-using GeniusSports.LiveStats.Core.Utils;
 using GeniusSports.LiveStats.DataWarehouse;
 using GeniusSports.Logging.Log4Net;
 using log4net;
@@ -897,7 +896,7 @@ namespace InArenaPlugin
                 switch (mType)
                 {
                     case MessageType.PING:
-                        Ping PingData = JsonConvert.DeserializeObject<Ping>(e.MessageString);
+                        DataObjects.Ping PingData = JsonConvert.DeserializeObject<DataObjects.Ping>(e.MessageString);
                         // Uses the timestamp carried in the ping, not the local receive time, so
                         // the monitor's freshness check depends on the two clocks agreeing.
                         Last_IAServer_Ping = PingData.timestampdate;

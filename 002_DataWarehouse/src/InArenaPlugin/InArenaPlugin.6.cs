@@ -9,7 +9,7 @@ using log4net.Appender;
 using log4net.Core;
 using SimpleTCP;
 using System.Data.SQLite;
-using InArenaPlugin.Code;
+using Code;
 using RestSharp;
 using System.Net;
 using DataObjects;

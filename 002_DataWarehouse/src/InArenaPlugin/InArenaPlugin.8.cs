@@ -5,9 +5,8 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using DataObjects;
-using InArenaPlugin.Code;
+using Code;
 using log4net;
-using GeniusSports.LiveStats.DataWarehouse.Common;
 
 namespace InArenaPlugin
 {

@@ -7,11 +7,8 @@ using System.Linq;
 using RestSharp;
 using System.Threading;
 using Code;
-using LSS_TCP_Server;
 
 using Objects;
-using LiveStats;
-using LiveStats_Utils;
 using System.Runtime.Serialization.Json;
 
 using SimpleTCP;

@@ -16,8 +16,7 @@ using InArenaPlugin;
 using Microsoft.SqlServer.Server;
 using Objects;
 using Newtonsoft.Json.Linq;
-using static Code.PrematchInfo;
-using static Code.MatchesLicense;
+using Data = Code.PrematchInfo.Data;
 
 namespace InArenaPlugin
 {
@@ -120,7 +119,7 @@ namespace InArenaPlugin
 
                         // apiKey and token are outputs. apiKey is overwritten again by
                         // write_PRE_MatchInfo when the data is not empty.
-                        Data retrievedData = PlugIn_SE_Library.getMatchByKey(key, out apiKey, out token);
+                        Data retrievedData = PlugIn_SE_Library.getMatchByKey(key, ref apiKey, ref token);
                         if (!isMatchDataEmpty(retrievedData))
                         {
                             Server_Logger.Info("Fill Internal Data");
@@ -181,7 +180,7 @@ namespace InArenaPlugin
                     case "GetLicenseInformation":
                         //license info 
                         String license_key = receivedMessage.Parameters.Find(x => x.ParamName == "licenseKey").ParamValue;
-                        LicenseMatches retrievedLicenseInfo = PlugIn_SE_Library.getMatchesByLicenseKey(license_key);
+                        string retrievedLicenseInfo = PlugIn_SE_Library.getMatchesByLicenseKey(license_key);
                         Send_IALicenseInfoToLS(retrievedLicenseInfo);
                         break;
                     #endregion
@@ -263,7 +262,7 @@ namespace InArenaPlugin
                         bool isServerAvailable = false;
                         // The second out value is written into result. It is cleared to empty on
                         // success and kept on failure, so the reply carries the failure text.
-                        Data data = PlugIn_SE_Library.getMatchByKey(key, out result, out encodedKey);
+                        Data data = PlugIn_SE_Library.getMatchByKey(key, ref result, ref encodedKey);
 
                         if (data != null)
                         {
@@ -318,7 +317,8 @@ namespace InArenaPlugin
             // other database path in this file.
             PluginDB_INIT();
             DBManager db = DBManager.getInstance();
-            return db.ExportMatchToExternalDB(MatchID, DestDBName, out resultText);
+            resultText = "";
+            return db.ExportMatchToExternalDB(MatchID, DestDBName, ref resultText);
         }
 
         private static Boolean ImportGame(int MatchID, String SourceDBName, out string resultText)
@@ -348,7 +348,8 @@ namespace InArenaPlugin
                 List<PlugIn_Command_Row> updatedCommands = db.UpdateCommandsId(ls_commands, commands_plg, MatchID);
                 // This returns true once the save returns without throwing. resultText carries the
                 // save's own message text.
-                db.SaveCommandsToLS_DB(updatedCommands, out resultText);
+                resultText = "";
+                db.SaveCommandsToLS_DB(updatedCommands, ref resultText);
 
                 return true;
             }
@@ -484,7 +485,7 @@ namespace InArenaPlugin
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private static FeedStatus get_set_executionThreadStatus(int operation, FeedStatus status)
+        private static FeedStatus get_set_executionThreadStatus(int operation, FeedStatus status = FeedStatus.Initializing)
         {
             if (operation == 1)
                 executionThreadStatus = status;

@@ -4,7 +4,7 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using InArenaPlugin.Code; 
+using Code;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
@@ -94,8 +94,8 @@ namespace InArenaPlugin
                 // Only the first argument is used. The settings file and the default log folder
                 // are placed under it, so it must not end with a backslash.
                 WDirectory = Arguments[0];
-                Settings_FName = WDirectory + @"\PlugInParams.ini";
-                Server_LogFolder = WDirectory + @"\PlugInLogs\";
+                Settings_FName = WDirectory + @"/PlugInParams.ini";
+                Server_LogFolder = WDirectory + @"/PlugInLogs/";
             }
             else
             {
@@ -138,7 +138,7 @@ namespace InArenaPlugin
                     {
                         StartFind_NCAA_Process_Timer();
                         Server_Logger.Info("Plugin Server booted");
-                        Server_Logger.InfoFormat("Running as {0}", WindowsIdentity.GetCurrent().Name);                     
+                        Server_Logger.InfoFormat("Running as {0}", Environment.UserName);                     
                         //Decoder:
                         Server_Loop();
                     }
