@@ -58,7 +58,7 @@ namespace InArenaServer
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { throw new NotSupportedException(); }
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                writer.WriteRawValue(Math.Round((decimal)value, 3).ToString("N3", CultureInfo.InvariantCulture));
+                writer.WriteRawValue(Math.Round((decimal)value, 3).ToString("F3", CultureInfo.InvariantCulture));
             }
         }
         #region >>> console

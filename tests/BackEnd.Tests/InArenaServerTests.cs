@@ -86,10 +86,13 @@ namespace BackEnd.Tests
             using var others = Subscribe(port, "of,su,pbp");
             Thread.Sleep(500);
 
+            var box = new Boxscore();
+            box.teams.Add(new BoxScore_Team());
+            box.teams[0].total.team.sPoints = 1234.5m;
             var produced = new object[]
             {
                 new Status(), new Setup(), new Teams(), new Officials(), new Summary(), new MatchInformation(),
-                new Boxscore(), new Playbyplay(),
+                box, new Playbyplay(),
                 new DataObjects.Action { actionNumber = 1, forwardToClients = true },
                 new DataObjects.Action { actionNumber = 2, forwardToClients = false },
             };
@@ -104,7 +107,8 @@ namespace BackEnd.Tests
             Assert.Equal(Expected(new Setup(), new DataObjects.Action(), new MatchInformation(), new Teams(), new Boxscore(), new Playbyplay()), Kinds(defaults));
             Assert.Equal(Expected(new Officials(), new Summary(), new Playbyplay()), Kinds(others));
             Assert.Equal(1, (int)statusSetupActions.OfType(new DataObjects.Action()).Single()["actionNumber"]);
-            Assert.Empty(plugin.Messages.Where(m => (string)m["type"] != LineClient.TypeOf(new ClientsInfo()) && (string)m["type"] != LineClient.TypeOf(new Ping())));
+            Assert.Equal(1234.5m, (decimal)defaults.OfType(new Boxscore()).Single()["teams"][0]["total"]["team"]["sPoints"]);
+            Assert.DoesNotContain(plugin.Messages, m => (string)m["type"] != LineClient.TypeOf(new ClientsInfo()) && (string)m["type"] != LineClient.TypeOf(new Ping()));
         }
 
         [Fact]

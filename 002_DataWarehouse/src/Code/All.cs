@@ -792,8 +792,8 @@ namespace DataObjects
 		DELETE,
 		MODIFYQUALIFIER = 2,
 		/// <summary>
-		/// The numeric values are fixed: INSERT is 0, DELETE is 1 and MODIFY is 3, and no member
-		/// has the value 2. Code that stores or sends these as numbers depends on these values
+		/// The numeric values are fixed: INSERT is 0, DELETE is 1, MODIFYQUALIFIER is 2 and MODIFY is 3.
+		/// Code that stores or sends these as numbers depends on these values
 		/// staying as they are.
 		/// </summary>
 		MODIFY = 3
