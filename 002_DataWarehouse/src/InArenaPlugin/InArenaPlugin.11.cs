@@ -572,21 +572,20 @@ namespace Code
             try
             {
                 gm.openDB(sourceDBName);
+                // A missing file sets the error without throwing; it ends the import here with
+                // openDB's text.
+                if (gm.getIsError()) throw new InvalidOperationException(gm.getResultMessage());
                 // ImportCommands returns null on a read error instead of throwing. Callers must
                 // handle a null list.
                 return gm.ImportCommands();
             }
             catch 
             {
-                // openDB sets no error text for a missing file and throws no exception there.
-                // ImportCommands then fails on the connection, or on a null SourceConnection if
-                // none was ever opened.
                 throw new InvalidOperationException(gm.getResultMessage());
             }
             finally
             {
-                // CloseConnection runs even when openDB failed. If SourceConnection was never
-                // assigned, it is null here.
+                // CloseConnection runs even when openDB failed.
                 gm.CloseConnection();
             }
         }
@@ -865,7 +864,7 @@ namespace Code
         /// </summary>
         public void CloseConnection()
         {
-            SourceConnection.Close();
+            SourceConnection?.Close();
         }
          /// <summary>
          /// Copy commands records from reader to our DB created by the user for export.
