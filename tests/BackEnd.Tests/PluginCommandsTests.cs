@@ -42,6 +42,8 @@ namespace BackEnd.Tests
         static void WaitProcessed(PluginRun run, int commandId) =>
             run.WaitReply("updateFeedStatus", r => PluginRun.Param(r, "status") == "Processing" && PluginRun.Param(r, "commandID") == commandId.ToString());
 
+        static int Finished(PluginRun run) => run.RepliesOf("updateFeedStatus").Count(r => PluginRun.Param(r, "status") == "Finished");
+
         static string Log(PluginRun run)
         {
             string file = Path.Combine(run.Folder, "PlugInLogs", "ServerPlugin.log");
@@ -118,8 +120,10 @@ namespace BackEnd.Tests
             run.Send("rollbackMatch", ("mid", "5"));
             WaitRows(run, "1:4 2:4");
 
+            // The execution thread was stopped by the second matchIdChanged and by the rollback; now by the close.
             run.Send("SetMatchClosed");
-            run.WaitReply("updateFeedStatus", r => PluginRun.Param(r, "status") == "Finished");
+            Built.WaitFor(() => Finished(run) == 3, 10000);
+            Assert.Equal(3, Finished(run));
 
             run.Send("DeleteMatch", ("mid", "4"));
             WaitRows(run, "");
