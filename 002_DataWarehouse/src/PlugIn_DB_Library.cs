@@ -521,20 +521,26 @@ public class PlugIn_DB_Library
     #region Substitutions
 
     /// <summary>
-    /// Remaining substitutions of a team in a set: the setup's allowance minus the substitution
-    /// rows (SubstIn/SubstOut set) of that team and set, written into every status score of the team.
-    /// The caller holds the Matches_Codes lock.
+    /// Remaining substitutions and timeouts of a team in a set: the setup's allowances minus the
+    /// substitution rows (SubstIn/SubstOut set) and timeout rows (Skill T) of that team and set,
+    /// written into every status score of the team; a change marks the status for sending
+    /// (StatusToUpdate). The caller holds the Matches_Codes lock.
     /// </summary>
     private static void RecountSubs(InArenaMatch match, int gameSet, int teamNumber)
     {
-        int used = LS_DBManager.Matches_Codes.Count(c => c.SetNumber == gameSet && TeamFromHV(c.HV) == teamNumber
-                                                        && ((c.SubstIn ?? "").Trim().Length > 0 || (c.SubstOut ?? "").Trim().Length > 0));
-        int remaining = Math.Max(0, match.matchsetup.settings.substitutions - used);
+        List<Matches_Codes_Row> rows = LS_DBManager.Matches_Codes.FindAll(c => c.SetNumber == gameSet && TeamFromHV(c.HV) == teamNumber);
+        int subs = Math.Max(0, match.matchsetup.settings.substitutions - rows.Count(c => (c.SubstIn ?? "").Trim().Length > 0 || (c.SubstOut ?? "").Trim().Length > 0));
+        int timeouts = Math.Max(0, match.matchsetup.settings.timeouts - rows.Count(c => (c.Skill ?? "").Trim().ToUpper() == "T"));
         foreach (Score score in match.matchstatus.scores.FindAll(s => s.teamNumber == teamNumber))
-            score.substitutionsRemaining = remaining;
+        {
+            if (score.substitutionsRemaining != subs || score.timeoutsRemaining != timeouts)
+                match.StatusToUpdate = true;
+            score.substitutionsRemaining = subs;
+            score.timeoutsRemaining = timeouts;
+        }
     }
 
-    /// <summary>Recounts both teams' remaining substitutions for the current set.</summary>
+    /// <summary>Recounts both teams' remaining substitutions and timeouts for the current set.</summary>
     public static void updateSubs(int matchId, InArenaMatch match)
     {
         try
@@ -576,7 +582,8 @@ public class PlugIn_DB_Library
     /// "substitution" exits (actionNumber, SubstOut) and enters (actionNumber + 1, SubstIn); any
     /// other row one action from its Skill and Effect (see Translate). The first row of a set is
     /// preceded by a "gameSet" start action (not on update). The set times and scores of
-    /// GameSetInformations are fed from the codes and sets on the way. Unknown rows give no action.
+    /// GameSetInformations and the remaining substitutions and timeouts of the row's set are fed
+    /// from the codes and sets on the way. Unknown rows give no action.
     /// </summary>
     public List<DataObjects.Action> createAction(int matchId, int actionNumber, int operation, InArenaMatch match, bool verbose)
     {
@@ -618,7 +625,6 @@ public class PlugIn_DB_Library
                     enters.subType = "enters";
                     actions.Add(exits);
                     actions.Add(enters);
-                    RecountSubs(match, row.SetNumber, teamNumber);
                 }
                 else
                 {
@@ -628,6 +634,10 @@ public class PlugIn_DB_Library
                     else if (verbose)
                         _Logger?.Info("createAction: code row " + actionNumber + " (Skill '" + row.Skill + "', HV '" + row.HV + "') gives no action");
                 }
+                // The set of the row decides the remaining substitutions and timeouts (a new set starts
+                // with the full allowance).
+                RecountSubs(match, row.SetNumber, 1);
+                RecountSubs(match, row.SetNumber, 2);
                 if (verbose)
                     foreach (DataObjects.Action a in actions)
                         _Logger?.Info("createAction: " + a.actionNumber + " " + a.actionType + ":" + a.subType + " team " + a.teamNumber + " pno " + a.pno + " set " + a.gameSet);

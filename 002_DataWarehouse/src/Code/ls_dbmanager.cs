@@ -112,6 +112,7 @@ namespace Code
                     newGameSetInfo = new GameSetInfo();
                     newGameSetInfo.gameSetNumber = noGameSet;
                     newGameSetInfo.endingTime = endTime;
+                    newGameSetInfo.isEnded = true;
                     gameSetInformation.Add(newGameSetInfo);
                     addSetScore(noGameSet);
                 }
@@ -217,8 +218,8 @@ namespace Code
         }
 
         /// <summary>
-        /// Sets won by side 1 as of actionTime. When endingTime is at or before actionTime, the
-        /// set's own winner is added. Example: Score1=1, and the set ends 25-22 at 15:00. An action
+        /// Sets won by side 1 as of actionTime. When the set has ended at or before actionTime, the
+        /// set's own winner is added; a set still running adds nothing. Example: Score1=1, and the set ends 25-22 at 15:00. An action
         /// at 15:00 gets 2, and one at 14:59 gets 1.
         /// </summary>
         public int getScore1(int noGameSet, DateTime actionTime)
@@ -233,7 +234,7 @@ namespace Code
                 GameSetInfo newGameSetInfo = gameSetInformation.FirstOrDefault(x => x.gameSetNumber == noGameSet);
                 if (newGameSetInfo != null)
                 {
-                    if( newGameSetInfo.endingTime <= actionTime)
+                    if( newGameSetInfo.isEnded && newGameSetInfo.endingTime <= actionTime)
                     {
                         return newGameSetInfo.Score1 + (newGameSetInfo.SetScore1 > newGameSetInfo.SetScore2 ? 1 : 0);
                     }
@@ -267,7 +268,7 @@ namespace Code
                 GameSetInfo newGameSetInfo = gameSetInformation.FirstOrDefault(x => x.gameSetNumber == noGameSet);
                 if (newGameSetInfo != null)
                 {
-                    if (newGameSetInfo.endingTime <= actionTime)
+                    if (newGameSetInfo.isEnded && newGameSetInfo.endingTime <= actionTime)
                     {
                         return newGameSetInfo.Score2 + (newGameSetInfo.SetScore2 > newGameSetInfo.SetScore1 ? 1 : 0);
                     }

@@ -138,9 +138,9 @@ namespace InArenaPlugin
                         {
                             try
                             {
-                                // While the execution thread is syncing, nothing is sent, so the
+                                // While the execution thread is processing, nothing is sent, so the
                                 // message list settles first.
-                                if (get_set_executionThreadStatus(0) == FeedStatus.syncing)
+                                if (get_set_executionThreadStatus(0) == FeedStatus.Processing)
                                 {
                                     Thread.Sleep(10);
                                     continue;
@@ -195,7 +195,7 @@ namespace InArenaPlugin
                                 {
                                     // After a failed catch-up, wait 2 seconds before trying again,
                                     // and restart the wait while the execution thread is still
-                                    // syncing, since the message list may still grow.
+                                    // processing, since the message list may still grow.
                                     if (ResendingTimeOut.IsRunning)
                                     {
                                         //timeout check
@@ -204,13 +204,13 @@ namespace InArenaPlugin
                                             Thread.Sleep(10);
                                             continue;
                                         }
-                                        else if (get_set_executionThreadStatus(0) == FeedStatus.syncing)
+                                        else if (get_set_executionThreadStatus(0) == FeedStatus.Processing)
                                         {
                                             ResendingTimeOut.Restart();
                                             continue;
                                         }
                                     }
-                                    else if (get_set_executionThreadStatus(0) == FeedStatus.syncing)
+                                    else if (get_set_executionThreadStatus(0) == FeedStatus.Processing)
                                     {
                                         ResendingTimeOut.Restart();
                                         continue;

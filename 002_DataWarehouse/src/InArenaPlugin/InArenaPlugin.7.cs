@@ -579,7 +579,7 @@ namespace InArenaPlugin
                 score.timeoutsRemaining = timeoutsRemainingTeam_2;
                 ServerPluginMatch.matchstatus.scores.Add(score);
                 ServerPluginMatch.matchstatus.gameSet.gameSetType = GameSetType.REGULAR;
-                if (WinHome + WinAway > 5)
+                if (matches_Sets.SetNumber > 1 && matches_Sets.SetNumber == ServerPluginMatch.matchsetup.settings.numberOfGameSet)
                 {
                     ServerPluginMatch.matchstatus.gameSet.gameSetType = GameSetType.DECIDER;
                 }

@@ -314,12 +314,13 @@ namespace InArenaPlugin
                                     ServerPluginMatch.matchsummary.timeActual = gameInfo.getStartTime(1);
                                     // An EndTime of 0 means the match has not ended and becomes
                                     // DateTime.MinValue. The difference is then negative, and the
-                                    // clamp below turns the duration into 0.
+                                    // clamp below turns the duration into 0, as it does while set 1 has no
+                                    // start time (MinValue) yet.
                                     ServerPluginMatch.matchsummary.timeEndActual = ((long)dataReader["EndTime"] > 0 ? PlugIn_DB_Library.ConvertLongToDateTime((long)dataReader["EndTime"]) : DateTime.MinValue);
                                     // Whole minutes from the first-set start to the end, rounded.
                                     // For example, 19:00 to 20:47 gives 107.
                                     ServerPluginMatch.matchsummary.duration = (int)Math.Round((ServerPluginMatch.matchsummary.timeEndActual - ServerPluginMatch.matchsummary.timeActual).TotalMinutes);
-                                    if(ServerPluginMatch.matchsummary.duration < 0)
+                                    if(ServerPluginMatch.matchsummary.duration < 0 || ServerPluginMatch.matchsummary.timeActual == DateTime.MinValue)
                                     {
                                         ServerPluginMatch.matchsummary.duration = 0;
                                     }

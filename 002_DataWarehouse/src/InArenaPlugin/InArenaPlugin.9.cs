@@ -34,7 +34,7 @@ namespace InArenaPlugin
                 {
                     case 0:
                     case 3:
-                        List<DataObjects.Action> actions = null;
+                        List<DataObjects.Action> actions = new List<DataObjects.Action>();
 
                         // Record the new or updated action in our local list
                         try
@@ -319,6 +319,7 @@ namespace InArenaPlugin
 
                                 // A substitution is stored as two consecutive action numbers, so
                                 // the action at actionNumber + 1 is retracted together with it.
+                                DataObjects.Action exits = existingAction;
                                 existingAction = ServerPlugin_ActionList.FindLast(x => x.actionNumber == actionNumber + 1);
                                 if (existingAction != null)
                                 {
@@ -343,10 +344,9 @@ namespace InArenaPlugin
 
                                 lock (LS_DBManager.Matches_Codes)
                                 {
-                                    // At this point existingAction points to the paired action at
-                                    // actionNumber + 1, so gameSet and teamNumber come from that
-                                    // action.
-                                    DB_library.updateSubsRemainingFromDelete(matchID, actionNumber, ServerPluginMatch, existingAction.gameSet, existingAction.teamNumber);
+                                    // gameSet and teamNumber come from the deleted action itself, as
+                                    // its partner at actionNumber + 1 may be missing (null).
+                                    DB_library.updateSubsRemainingFromDelete(matchID, actionNumber, ServerPluginMatch, exits.gameSet, exits.teamNumber);
                                 }
 
                             }
@@ -599,9 +599,9 @@ namespace InArenaPlugin
                 {
                     try
                     {
-                        // While the execution thread reports Feeding, verification sending pauses
+                        // While the execution thread reports Processing, verification sending pauses
                         // in 10 ms steps, so the two feeds never push at the same time.
-                        if (get_set_executionThreadStatus(0, DataObjects.FeedStatus.Initializing) == DataObjects.FeedStatus.Feeding)
+                        if (get_set_executionThreadStatus(0, DataObjects.FeedStatus.Initializing) == DataObjects.FeedStatus.Processing)
                         {
                             Thread.Sleep(10);
                             continue;

@@ -446,9 +446,9 @@ namespace InArenaPlugin
             if (ServerPlugin == null)
                 return;
 
-            // Only the execution feed stores its status here. Other feeds are reported but not
-            // kept.
-            if (feed == FeedType.execution)
+            // Only the execution thread's feed (Backup) stores its status here. Other feeds are
+            // reported but not kept.
+            if (feed == FeedType.Backup)
                 get_set_executionThreadStatus(1, status);
 
             try
