@@ -219,8 +219,8 @@ namespace Code
 
         /// <summary>
         /// Sets won by side 1 as of actionTime. When the set has ended at or before actionTime, the
-        /// set's own winner is added; a set still running adds nothing. Example: Score1=1, and the set ends 25-22 at 15:00. An action
-        /// at 15:00 gets 2, and one at 14:59 gets 1.
+        /// set's own winner is added; a set still running adds nothing. Example: Score1=1, and the
+        /// set ends 25-22 at 15:00. An action at 15:00 gets 2, and one at 14:59 gets 1.
         /// </summary>
         public int getScore1(int noGameSet, DateTime actionTime)
         {
