@@ -35,6 +35,12 @@ internal class PlugIn_SE_PublishAPI_Library
     static String ApplicationName = "InArena_VB_PLUGIN";
     static int SE_ExpectedMessageId = 0;
     static String ErrorMessage = "";
+    // In-arena action types and subtypes (the box score's vocabulary) that the stream contract names otherwise or not at all.
+    static readonly Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionType> SE_ActionTypes = new Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionType>(StringComparer.OrdinalIgnoreCase)
+    { { "receive", DataWarehouse.LiveStream.DataContracts.ActionType.Reception }, { "defense", DataWarehouse.LiveStream.DataContracts.ActionType.Dig }, { "freeball", DataWarehouse.LiveStream.DataContracts.ActionType.Dig }, { "onfault", DataWarehouse.LiveStream.DataContracts.ActionType.Point } };
+    static readonly Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionSubtype> SE_SubTypes = new Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionSubtype>(StringComparer.OrdinalIgnoreCase)
+    { { "ack", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Ace }, { "ark", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Attack }, { "positive", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "veryPoor", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
+      { "attackValid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "attackInvalid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "attackUnread", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None } };
 
 
     static LiveStreamClient liveStreamClient;
@@ -506,6 +512,10 @@ internal class PlugIn_SE_PublishAPI_Library
             {
                 SE_Action.ActionType = DataWarehouse.LiveStream.DataContracts.ActionType.None;
             }
+            else if (SE_ActionTypes.ContainsKey(IA_Action.actionType))
+            {
+                SE_Action.ActionType = SE_ActionTypes[IA_Action.actionType];
+            }
             else
             {
                 // Other action types must match an ActionType name, ignoring case; a name with no
@@ -522,7 +532,10 @@ internal class PlugIn_SE_PublishAPI_Library
                 {
                     IA_Action.subType = DataWarehouse.LiveStream.DataContracts.ActionSubtype.PeriodBreak.ToString();
                 }
-                SE_Action.SubType = (DataWarehouse.LiveStream.DataContracts.ActionSubtype)Enum.Parse(typeof(DataWarehouse.LiveStream.DataContracts.ActionSubtype), IA_Action.subType, true);
+                if (SE_SubTypes.ContainsKey(IA_Action.subType))
+                    SE_Action.SubType = SE_SubTypes[IA_Action.subType];
+                else
+                    SE_Action.SubType = (DataWarehouse.LiveStream.DataContracts.ActionSubtype)Enum.Parse(typeof(DataWarehouse.LiveStream.DataContracts.ActionSubtype), IA_Action.subType, true);
             }
             SE_Action.IsSuccessful = IA_Action.success == Success.TRUE;
 

@@ -134,6 +134,10 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
                 throw new InvalidOperationException("Not connected to the stream engine.");
             try
             {
+                // Restarted before the write too, so an ack read while this call is still running
+                // is held back as well.
+                lock (_sinceLastSend)
+                    _sinceLastSend.Restart();
                 foreach (IdMessageBase message in messages)
                 {
                     Write(new JObject
