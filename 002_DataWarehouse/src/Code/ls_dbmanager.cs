@@ -217,7 +217,7 @@ namespace Code
         }
 
         /// <summary>
-        /// Sets won by side 1 as of actionTime. When endingTime is at or before actionTime, the
+        /// Sets won by side 1 as of actionTime. When the set ended at or before actionTime, the
         /// set's own winner is added. Example: Score1=1, and the set ends 25-22 at 15:00. An action
         /// at 15:00 gets 2, and one at 14:59 gets 1.
         /// </summary>
@@ -233,7 +233,7 @@ namespace Code
                 GameSetInfo newGameSetInfo = gameSetInformation.FirstOrDefault(x => x.gameSetNumber == noGameSet);
                 if (newGameSetInfo != null)
                 {
-                    if( newGameSetInfo.endingTime <= actionTime)
+                    if( newGameSetInfo.isEnded && newGameSetInfo.endingTime <= actionTime)
                     {
                         return newGameSetInfo.Score1 + (newGameSetInfo.SetScore1 > newGameSetInfo.SetScore2 ? 1 : 0);
                     }
@@ -267,7 +267,7 @@ namespace Code
                 GameSetInfo newGameSetInfo = gameSetInformation.FirstOrDefault(x => x.gameSetNumber == noGameSet);
                 if (newGameSetInfo != null)
                 {
-                    if (newGameSetInfo.endingTime <= actionTime)
+                    if (newGameSetInfo.isEnded && newGameSetInfo.endingTime <= actionTime)
                     {
                         return newGameSetInfo.Score2 + (newGameSetInfo.SetScore2 > newGameSetInfo.SetScore1 ? 1 : 0);
                     }

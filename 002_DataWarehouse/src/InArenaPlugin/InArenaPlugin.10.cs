@@ -308,6 +308,8 @@ namespace InArenaPlugin
                                                 break;
                                         }
                                         stopconnection = true;
+                                        // The thread ends, so a later StartWebCast must not be ignored as running.
+                                        get_set_WebCastThreadStatus(1, FeedStatus.Terminated);
 
                                     }
 

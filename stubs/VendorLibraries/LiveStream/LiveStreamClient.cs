@@ -8,9 +8,10 @@
 //   server -> client  {"op":"ack","messageId":N}         N taken (or already held)
 //   both directions   {"op":"heartbeat"}
 //   server -> client  {"op":"error","error":".."}        text reported by the next Disconnected
-// Connect() connects, says hello and waits for the auth reply. Events from the server are read
-// on a background thread that first waits (up to 5 s) for handlers to be attached, because the
-// caller attaches them after Connect() returns; it then raises Connected and the rest in order.
+// Connect() returns at once; a background thread first waits (up to 5 s) for handlers to be
+// attached, because the caller attaches them after Connect() returns, then connects (retrying
+// every second while the engine cannot be reached), says hello, waits for the auth reply, raises
+// Connected and then the server's events in order.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -28,6 +29,7 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
     {
         private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan HandlerWait = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(1);
         // An ack is delivered no sooner than this after the SendMessages call that sent the
         // message returned, so a caller that sets its "waiting for ack" state right after
         // SendMessages returns always sees the ack afterwards.
@@ -45,6 +47,7 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
         private StreamWriter _writer;
         private Timer _heartbeat;
         private volatile bool _closing;
+        private bool _started;
         private int _disconnectRaised;
         private string _serverError;
 
@@ -76,55 +79,92 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
         /// <summary>Id of the last message written by SendMessages.</summary>
         public int LastSentMessageId { get { return Volatile.Read(ref _lastSentMessageId); } }
 
-        /// <summary>Connects, sends hello and waits for the auth reply; throws if refused or unreachable.</summary>
+        /// <summary>
+        /// Starts connecting in the background and returns at once: the engine is tried every
+        /// second until it answers (or until Disconnect), then hello is sent and the auth reply
+        /// awaited; a refusal ends the attempt with Disconnected carrying the reason.
+        /// </summary>
         public void Connect()
         {
-            if (_tcp != null)
+            if (_started)
                 throw new InvalidOperationException("Already connected.");
-            _closing = false;
-            _disconnectRaised = 0;
-            _serverError = null;
-            _tcp = _connection.Open(ConnectTimeout);
-            try
+            _started = true;
+            new Thread(Run) { IsBackground = true, Name = "LiveStreamClient " + FixtureId }.Start();
+        }
+
+        private void Run()
+        {
+            // The caller attaches its handlers right after Connect() returns.
+            Stopwatch wait = Stopwatch.StartNew();
+            while (MessageResendingRequested == null && wait.Elapsed < HandlerWait && !_closing)
+                Thread.Sleep(10);
+            while (!_closing)
             {
-                NetworkStream stream = _tcp.GetStream();
-                _reader = new StreamReader(stream, new UTF8Encoding(false));
-                _writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
-
-                Write(new JObject
+                try
                 {
-                    ["op"] = "hello",
-                    ["fixtureId"] = FixtureId,
-                    ["connectionType"] = _connectionType,
-                    ["applicationName"] = _applicationName
-                });
-
-                _tcp.ReceiveTimeout = (int)ConnectTimeout.TotalMilliseconds;
-                JObject reply;
-                do
+                    if (Open())
+                        break;
+                    return;
+                }
+                catch (UnauthorizedAccessException ex)
                 {
-                    string line = _reader.ReadLine();
-                    if (line == null)
-                        throw new IOException("Connection closed by the stream engine before authentication.");
-                    reply = JObject.Parse(line);
-                } while ((string)reply["op"] != "auth");
-                _tcp.ReceiveTimeout = 0;
-
-                if (!(bool)reply["ok"])
-                    throw new UnauthorizedAccessException("Authentication refused: " + (string)reply["error"]);
-                _authenticated = true;
+                    Close(false);
+                    RaiseDisconnected(ErrorKind.ConnectionClosed, ex.Message);
+                    return;
+                }
+                catch (Exception)
+                {
+                    Close(false);
+                    Thread.Sleep(RetryInterval);
+                }
             }
-            catch
-            {
-                _closing = true;
-                _tcp.Dispose();
-                _tcp = null;
-                throw;
-            }
-
+            if (_closing)
+                return;
             if (_heartbeatInterval > TimeSpan.Zero)
                 _heartbeat = new Timer(_ => SendHeartbeat(), null, _heartbeatInterval, _heartbeatInterval);
-            new Thread(ReadLoop) { IsBackground = true, Name = "LiveStreamClient " + FixtureId }.Start();
+            ReadLoop();
+        }
+
+        /// <summary>One connection attempt: false if Disconnect came first; throws if it failed.</summary>
+        private bool Open()
+        {
+            TcpClient tcp = _connection.Open(ConnectTimeout);
+            lock (_writeLock)
+            {
+                if (_closing)
+                {
+                    tcp.Dispose();
+                    return false;
+                }
+                _tcp = tcp;
+                NetworkStream stream = tcp.GetStream();
+                _reader = new StreamReader(stream, new UTF8Encoding(false));
+                _writer = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
+            }
+
+            Write(new JObject
+            {
+                ["op"] = "hello",
+                ["fixtureId"] = FixtureId,
+                ["connectionType"] = _connectionType,
+                ["applicationName"] = _applicationName
+            });
+
+            tcp.ReceiveTimeout = (int)ConnectTimeout.TotalMilliseconds;
+            JObject reply;
+            do
+            {
+                string line = _reader.ReadLine();
+                if (line == null)
+                    throw new IOException("Connection closed by the stream engine before authentication.");
+                reply = JObject.Parse(line);
+            } while ((string)reply["op"] != "auth");
+            tcp.ReceiveTimeout = 0;
+
+            if (!(bool)reply["ok"])
+                throw new UnauthorizedAccessException("Authentication refused: " + (string)reply["error"]);
+            _authenticated = true;
+            return true;
         }
 
         /// <summary>Writes each message to the server in order; throws if not connected or the write fails.</summary>
@@ -174,9 +214,6 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
         private void ReadLoop()
         {
             StreamReader reader = _reader;
-            Stopwatch wait = Stopwatch.StartNew();
-            while (MessageResendingRequested == null && wait.Elapsed < HandlerWait && !_closing)
-                Thread.Sleep(10);
             if (!_closing)
                 Raise(Connected, EventArgs.Empty);
 
