@@ -223,7 +223,8 @@ namespace InArenaPlugin
                                         // unsent, valid messages after it get consecutive IDs,
                                         // each written to the database as it is assigned.
                                         int SE_ID_FromDB = PluginDB_ReadLastSentSEMessageID(PluginDB_MatchID);
-                                        int lastMessageToBeUpdated = Plugin_Messages.FindLastIndex(x => x.SE_ID >= SE_ID_FromDB);
+                                        // With nothing stored as sent yet, it starts from the first message.
+                                        int lastMessageToBeUpdated = (SE_ID_FromDB > 0) ? Plugin_Messages.FindLastIndex(x => x.SE_ID >= SE_ID_FromDB) : Math.Min(0, Plugin_Messages.Count - 1);
                                         if (lastMessageToBeUpdated >= 0)
                                         {
                                             int startingId = Plugin_Messages[lastMessageToBeUpdated].SE_ID;
