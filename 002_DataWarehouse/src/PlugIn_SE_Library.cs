@@ -320,6 +320,7 @@ internal class PlugIn_SE_Library
 			_Logger.Info("Start Check Download Speed.");
 
 			IRestResponse response = SEClient.Execute(request);
+			if (response.ErrorException != null) throw response.ErrorException;
 
 			// Get Elapsed Seconds.
 			long elapsedTicks = (DateTime.Now.Ticks - now) / 10000000;
@@ -567,9 +568,9 @@ internal class PlugIn_SE_Library
 
 		// working_Folder is set only by the constructor. Calling this before an instance exists
 		// builds the path from an unset folder.
-		Directory.CreateDirectory(working_Folder + "\\Temp\\");
+		Directory.CreateDirectory(Path.Combine(working_Folder, "Temp"));
 
-		string fpath = working_Folder + "\\Temp\\" + "Dummy_File_ToSend";
+		string fpath = Path.Combine(working_Folder, "Temp", "Dummy_File_ToSend");
 
 		if (!File.Exists(fpath))
 		{

@@ -78,6 +78,7 @@ namespace InArenaPlugin
                 TempServerPluginMatch.matchInfo.venue.venueNicknameInternational = matchData.matchInformation.venue.venueNicknameInternational;
                 TempServerPluginMatch.matchInfo.venue.countryCode = matchData.matchInformation.venue.countryCode;
                 TempServerPluginMatch.matchInfo.venue.countryCodeIOC = matchData.matchInformation.venue.countryCodeIOC;
+                TempServerPluginMatch.matchInfo.venue.country = matchData.matchInformation.venue.country;
                 TempServerPluginMatch.matchInfo.venue.suburb = matchData.matchInformation.venue.suburb;
                 // Convert.ToDecimal follows the current culture when the coordinates are strings.
                 TempServerPluginMatch.matchInfo.venue.latitude = Convert.ToDecimal(matchData.matchInformation.venue.latitude);
