@@ -139,7 +139,7 @@ namespace BackEnd.Tests
         [Fact]
         public void GetMatchInformationFromKey_AnswersTheMatchYear_OrTheFailureWhenTheServiceIsDown()
         {
-            var services = new RemoteServices();
+            using var services = new RemoteServices();
             using var run = StartPlugin();
 
             JObject found = Ask(run, "SetMatchInformationFromKey", "GetMatchInformationFromKey", ("keycode", RemoteServices.Key));
