@@ -35,6 +35,8 @@ namespace InArenaPlugin
         private static bool IAServer_IsActive = false;
         private static bool Last_IAServer_Status = false;
         private static bool IAServer_Connecting = false;
+        // The launched server; holding it keeps the server's input open for the server's life.
+        private static Process IAServer_Process;
         private static bool systemdiagnostics_stopped = false;
 
         private static DataObjects.InArenaMatch ServerPluginMatch = new DataObjects.InArenaMatch();

@@ -373,12 +373,15 @@ namespace InArenaPlugin
             ProcessStartInfo newprocessWindow = new ProcessStartInfo(fn)
             {
                 CreateNoWindow = false,
-                UseShellExecute = true,
+                // The server runs until its input ends: it gets an input of its own (a pipe kept
+                // open by IAServer_Process) instead of sharing the plug-in's.
+                UseShellExecute = false,
+                RedirectStandardInput = true,
                Arguments = "W_HIDE"
             };
             // The working directory is quoted so a path with spaces arrives as one argument.
             newprocessWindow.Arguments += " \"" + WDirectory + "\"";
-            Process.Start(newprocessWindow);
+            IAServer_Process = Process.Start(newprocessWindow);
             Stopwatch sw = new Stopwatch();
             sw.Start();
             // Waits until the server is listening on the port. The check runs every 50 ms with a
