@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
 using DataObjects;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -57,16 +59,133 @@ namespace BackEnd.Tests
 
         static HashSet<string> Kinds(LineClient tv) => tv.Messages.Select(m => (string)m["type"]).ToHashSet();
 
+        [DllImport("libc", SetLastError = true)]
+        static extern int kill(int pid, int sig);
+        const int SIGSTOP = 19, SIGCONT = 18;
+
+        static string Seed => File.ReadAllText(Path.Combine(Built.RepoRoot, "tests", "BackEnd.Tests", "data", "i4b", "match.sql"));
+
         [Fact]
-        public void StartIAServer_LaunchesTheServer_ATVClientGetsTheFeed()
+        public void StartIAServer_LaunchesTheServer_ATVClientGetsWhatThePluginQueued()
         {
-            using var run = Run();
+            using var run = Run(Seed);
+            run.Send("matchIdChanged", ("mid", "7"), ("oldMID", "-1"));
+            run.WriteHostCommand(1, 7, "SetMatchStatus");
+            run.WriteHostCommand(2, 7, "SetCommentsInfo");
+            run.Send("NewPluginCommand", ("mid", "7"));
+
             Assert.Equal("", PluginRun.Param(Started(run), "ErrorMSG"));
             Assert.Single(Servers(run));
 
             using var tv = TV(run);
-            string box = LineClient.TypeOf(new Boxscore()), pbp = LineClient.TypeOf(new Playbyplay());
-            Assert.True(Built.WaitFor(() => Kinds(tv).IsSupersetOf(new[] { box, pbp }), 10000), string.Join("\n", tv.Lines));
+            string mi = LineClient.TypeOf(new MatchInformation()), st = LineClient.TypeOf(new Status());
+            string[] kinds = { mi, st, LineClient.TypeOf(new Boxscore()), LineClient.TypeOf(new Playbyplay()) };
+            Assert.True(Built.WaitFor(() => Kinds(tv).IsSupersetOf(kinds), 10000), string.Join("\n", tv.Lines) + "\n" + run.Plugin.Output);
+            Assert.Contains("first note", tv.Messages.Last(m => (string)m["type"] == mi).ToString());
+        }
+
+        [Fact]
+        public void ClientsInfo_TheHostHearsWhenATVClientSubscribesAndLeaves()
+        {
+            using var run = Run();
+            Started(run);
+            int before = run.RepliesOf("setInArenaServerClientsInfo").Count;
+            var tv = TV(run);
+            int tvPort = ((IPEndPoint)tv.Tcp.Client.LocalEndPoint).Port;
+            var joined = run.WaitReply("setInArenaServerClientsInfo", r => PluginRun.Param(r, "connectedClients").Contains("\"" + tvPort + "\""));
+            Assert.Contains("\"pbp\"", PluginRun.Param(joined, "connectedClients"));
+
+            int afterJoin = run.RepliesOf("setInArenaServerClientsInfo").Count;
+            tv.Dispose();
+            Assert.True(Built.WaitFor(() => run.RepliesOf("setInArenaServerClientsInfo").Count > afterJoin, 10000), run.Host.Output);
+            Assert.Equal("[]", PluginRun.Param(run.RepliesOf("setInArenaServerClientsInfo").Last(), "connectedClients"));
+        }
+
+        [Fact]
+        public void StopIAServer_EndsTheServer_AStartWorksAgain_AStartWhileActiveIsSkipped()
+        {
+            using var run = Run();
+            Started(run);
+            run.Send("StopIAServer");
+            run.WaitReply("IAServerStopped", r => PluginRun.Param(r, "result") == "OK");
+            Assert.Equal(1, StatusCount(run, "False") - 1);
+            Assert.True(Built.WaitFor(() => Servers(run).Count == 0, 5000), "a server process outlived StopIAServer");
+
+            Started(run);
+            int pid = Servers(run).Single().Id;
+            int trues = StatusCount(run, "True");
+            run.Send("StartIAServer");
+            Assert.True(Built.WaitFor(() => run.Plugin.Output.Contains("IAServer already running skip start command."), 5000), run.Plugin.Output);
+            Assert.Equal(trues, StatusCount(run, "True"));
+            Assert.Equal(pid, Servers(run).Single().Id);
+        }
+
+        [Fact]
+        public void Monitor_ADeadServerIsLaunchedAgainAfterThePingSilence()
+        {
+            using var run = Run();
+            Started(run);
+            var first = Servers(run).Single();
+            first.Kill();
+            int trues = StatusCount(run, "True");
+            Assert.True(Built.WaitFor(() => StatusCount(run, "True") > trues, 35000), run.Plugin.Output);
+            Assert.NotEqual(first.Id, Servers(run).Single().Id);
+            using var tv = TV(run);
+            Assert.True(Built.WaitFor(() => Kinds(tv).Contains(LineClient.TypeOf(new Boxscore())), 10000), string.Join("\n", tv.Lines));
+        }
+
+        [Fact]
+        public void Monitor_ASilentServerStillRunningIsReconnectedAsThePluginClient()
+        {
+            using var run = Run();
+            Started(run);
+            int pid = Servers(run).Single().Id;
+            kill(pid, SIGSTOP);
+            try
+            {
+                Assert.True(Built.WaitFor(() => run.Plugin.Output.Contains("ReConnecting to IA Server"), 30000), run.Plugin.Output);
+            }
+            finally { kill(pid, SIGCONT); }
+
+            // The server lists a TV client to its plug-in clients only: the host hears of it
+            // only if the new connection subscribed as the plug-in.
+            using var tv = TV(run);
+            int tvPort = ((IPEndPoint)tv.Tcp.Client.LocalEndPoint).Port;
+            run.WaitReply("setInArenaServerClientsInfo", r => PluginRun.Param(r, "connectedClients").Contains("\"" + tvPort + "\""), 10000);
+            Assert.Equal(pid, Servers(run).Single().Id);
+            Assert.Equal(1, StatusCount(run, "True"));
+        }
+
+        [Fact]
+        public void StartIAServer_PortTakenOrServerMissing_ReportsWhy_ThenAStartWorksWithOneSender()
+        {
+            using var run = Run();
+            var taken = new TcpListener(IPAddress.Loopback, run.IAServerPort);
+            taken.Start();
+            try
+            {
+                run.Send("StartIAServer");
+                run.WaitReply("setInArenaServerStatus", r => PluginRun.Param(r, "ErrorMSG") == "TV FEED Port occupied");
+            }
+            finally { taken.Stop(); }
+
+            string launcher = Path.Combine(Built.Output("002_DataWarehouse"), "InArenaServer.exe"), aside = launcher + ".aside";
+            File.Move(launcher, aside);
+            try
+            {
+                run.Send("StartIAServer");
+                run.WaitReply("setInArenaServerStatus", r => PluginRun.Param(r, "ErrorMSG") == "TV FEED Server not found");
+            }
+            finally { File.Move(aside, launcher); }
+            Assert.Empty(Servers(run));
+
+            // Each failed start left a sender behind; the next start stops it, so one sender reports polling.
+            Func<List<JObject>> polling = () => run.RepliesOf("updateFeedStatus")
+                .Where(r => PluginRun.Param(r, "feed") == "Verification" && PluginRun.Param(r, "status") == "Polling").ToList();
+            Started(run);
+            Assert.True(Built.WaitFor(() => polling().Count > 0, 5000), run.Host.Output);
+            Thread.Sleep(500);
+            Assert.Single(polling());
         }
     }
 }

@@ -782,7 +782,9 @@ namespace InArenaPlugin
         private static void Start_IAServer()
         {
             // The order matters: the database is initialised and the in-memory messages are reset
-            // before the server connection and its thread start.
+            // before the server connection and its thread start. A sender left running by an
+            // earlier start is stopped first, so only one sender feeds the server.
+            Stop_IAV_Thread();
             PluginDB_INIT();
             Server_Logger.Info("DB Connection SET");
             PluginDB_ResetIAVMessagesInMemory();

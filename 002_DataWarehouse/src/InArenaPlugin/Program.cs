@@ -273,7 +273,7 @@ namespace InArenaPlugin
 
                 IAV_Thread_Task.Dispose();
 
-                IAServer_MonitorTimer.Stop();
+                IAServer_MonitorTimer?.Stop();
             }
             catch (Exception excpt)
             {
@@ -825,6 +825,10 @@ namespace InArenaPlugin
                         // it throws, control falls through to stopping the thread and launching a
                         // fresh in-arena server.
                         PluginToIAClient.Connect(GetLocalIpAddress(), IAServer_Port);
+                        // The new connection subscribes again as the plug-in client (the server
+                        // drops a silent one), and the silence is counted afresh from now.
+                        SendPlugInCommandToCLient("{\"type\": \"parameters\",\"types\": \"se,ac,mi,te,sc,box#PLUGIN\"}");
+                        Last_IAServer_Ping = DateTime.Now;
                         return;
                     }
                     catch (Exception excpt)
