@@ -106,9 +106,10 @@ namespace BackEnd.Tests
         {
             using var run = Run();
             Started(run);
+            int falses = StatusCount(run, "False");
             run.Send("StopIAServer");
             run.WaitReply("IAServerStopped", r => PluginRun.Param(r, "result") == "OK");
-            Assert.Equal(1, StatusCount(run, "False") - 1);
+            Assert.Equal(falses + 1, StatusCount(run, "False"));
             Assert.True(Built.WaitFor(() => Servers(run).Count == 0, 5000), "a server process outlived StopIAServer");
 
             Started(run);
@@ -152,8 +153,7 @@ namespace BackEnd.Tests
             using var tv = TV(run);
             int tvPort = ((IPEndPoint)tv.Tcp.Client.LocalEndPoint).Port;
             run.WaitReply("setInArenaServerClientsInfo", r => PluginRun.Param(r, "connectedClients").Contains("\"" + tvPort + "\""), 10000);
-            Assert.Equal(pid, Servers(run).Single().Id);
-            Assert.Equal(1, StatusCount(run, "True"));
+            Assert.True(Servers(run).Single().Id == pid && StatusCount(run, "True") == 1, "the server was launched again:\n" + run.Plugin.Output);
         }
 
         [Fact]
