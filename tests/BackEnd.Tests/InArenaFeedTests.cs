@@ -50,10 +50,10 @@ namespace BackEnd.Tests
                 try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(run.Folder); } catch (Exception) { return false; }
             }).ToList();
 
-        static LineClient TV(PluginRun run, int fromMessageId = 0)
+        static LineClient TV(PluginRun run)
         {
             var tv = new LineClient(run.IAServerPort);
-            tv.Send(new Parameters { types = TVTypes, fromMessageId = fromMessageId });
+            tv.Send(new Parameters { types = TVTypes, fromMessageId = 0 });
             return tv;
         }
 
