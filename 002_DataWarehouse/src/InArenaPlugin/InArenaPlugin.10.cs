@@ -35,6 +35,8 @@ namespace InArenaPlugin
         private static bool IAServer_IsActive = false;
         private static bool Last_IAServer_Status = false;
         private static bool IAServer_Connecting = false;
+        // The launched server; holding it keeps the server's input open for the server's life.
+        private static Process IAServer_Process;
         private static bool systemdiagnostics_stopped = false;
 
         private static DataObjects.InArenaMatch ServerPluginMatch = new DataObjects.InArenaMatch();
@@ -783,7 +785,9 @@ namespace InArenaPlugin
         private static void Start_IAServer()
         {
             // The order matters: the database is initialised and the in-memory messages are reset
-            // before the server connection and its thread start.
+            // before the server connection and its thread start. A sender left running by an
+            // earlier start is stopped first, so only one sender feeds the server.
+            Stop_IAV_Thread();
             PluginDB_INIT();
             Server_Logger.Info("DB Connection SET");
             PluginDB_ResetIAVMessagesInMemory();
