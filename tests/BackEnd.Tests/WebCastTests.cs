@@ -30,7 +30,7 @@ namespace BackEnd.Tests
 
         public List<JObject> Records(string fixture) =>
             !System.IO.File.Exists(File(fixture)) ? new List<JObject>() :
-            System.IO.File.ReadAllLines(File(fixture)).Where(l => l.Length > 0)
+            System.IO.File.ReadAllText(File(fixture)).Split('\n').SkipLast(1).Where(l => l.Length > 0) // complete lines only
                 .Select(l => JsonConvert.DeserializeObject<JObject>(l, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })).ToList();
 
         public List<JObject> WaitRecords(string fixture, int count, int timeoutMs = 20000)

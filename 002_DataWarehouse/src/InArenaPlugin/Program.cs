@@ -92,7 +92,7 @@ namespace InArenaPlugin
             if(Arguments.Length!=0)
             {
                 // Only the first argument is used. The settings file and the default log folder
-                // are placed under it, so it must not end with a backslash.
+                // are placed under it, so it must not end with a slash.
                 WDirectory = Arguments[0];
                 Settings_FName = WDirectory + @"/PlugInParams.ini";
                 Server_LogFolder = WDirectory + @"/PlugInLogs/";
