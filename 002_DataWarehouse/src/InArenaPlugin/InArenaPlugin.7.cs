@@ -52,6 +52,10 @@ namespace InArenaPlugin
                 if (plugin_addedNewCommands)
                 {
                     plugin_addedNewCommands = false;
+                    // The senders hold back while the batch changes the match; the next pass
+                    // reports Connected again.
+                    get_set_executionThreadStatus(1, FeedStatus.Processing);
+                    feedStatus = FeedStatus.Processing;
                     try
                     {
                         int MatchID = PluginDB_MatchID;
