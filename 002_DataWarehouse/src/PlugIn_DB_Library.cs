@@ -63,12 +63,6 @@ public class PlugIn_DB_Library
         return r[column] == DBNull.Value ? "" : Convert.ToString(r[column], CultureInfo.InvariantCulture);
     }
 
-    /// <summary>True for any "true" spelling of the flag enums (True, TRUE, VALUE_true).</summary>
-    private static bool IsTrue(object flag)
-    {
-        return flag != null && flag.ToString().ToUpper().EndsWith("TRUE");
-    }
-
     private static int TeamFromHV(string hv)
     {
         hv = (hv ?? "").Trim().ToUpper();
@@ -233,9 +227,9 @@ public class PlugIn_DB_Library
             "@code1", m.team1.detail.teamCode, "@code2", m.team2.detail.teamCode,
             "@long1", m.team1.detail.teamCodeLong, "@long2", m.team2.detail.teamCodeLong,
             "@short1", m.team1.detail.teamNickname, "@short2", m.team2.detail.teamNickname,
-            "@exhibition1", IsTrue(m.team1.detail.isExhibitiongame) ? 1 : 0,
-            "@exhibition2", IsTrue(m.team2.detail.isExhibitiongame) ? 1 : 0,
-            "@homeTeam", IsTrue(m.team2.detail.isHomeCompetitor) ? 2 : 1,
+            "@exhibition1", m.team1.detail.isExhibitiongame == EnumTrueFalse.True ? 1 : 0,
+            "@exhibition2", m.team2.detail.isExhibitiongame == EnumTrueFalse.True ? 1 : 0,
+            "@homeTeam", m.team2.detail.isHomeCompetitor == EnumTrueFalse.True ? 2 : 1,
             "@maxSets", m.matchsetup.settings.numberOfGameSet,
             "@maxScore", m.matchsetup.settings.pointsForWin,
             "@maxScoreLast", m.matchsetup.settings.pointsForWinTieBreak,
@@ -271,8 +265,8 @@ public class PlugIn_DB_Library
                     "@externalId", p.externalId, "@intReference", p.internationalReference, "@nationality", p.nationality,
                     "@nationalityCode", p.nationalityCode, "@nationalityCodeIOC", p.nationalityCodeIOC,
                     "@dob", p.dob == default(DateTime) ? 0 : ConvertDateTimeToLong(p.dob), "@height", p.height, "@role", p.role.ToString(),
-                    "@captain", p.setInformation.Any(si => IsTrue(si.captain)) ? 1 : 0,
-                    "@libero", p.role.ToString().ToUpper() == "LIBERO" || p.setInformation.Any(si => IsTrue(si.libero)) ? 1 : 0);
+                    "@captain", p.setInformation.Any(si => si.captain == Captain.True) ? 1 : 0,
+                    "@libero", p.role == PlayerRole.LIBERO || p.setInformation.Any(si => si.libero == Libero.TRUE) ? 1 : 0);
             }
             foreach (Staff s in teams[t].staff)
             {
@@ -431,7 +425,7 @@ public class PlugIn_DB_Library
     /// <summary>Number of the home team (1 or 2), from the teams' home flags; team 1 when neither is set.</summary>
     public static int getHomeTeamId(InArenaMatch match)
     {
-        return IsTrue(match.team2.detail.isHomeCompetitor) && !IsTrue(match.team1.detail.isHomeCompetitor) ? 2 : 1;
+        return match.team2.detail.isHomeCompetitor == EnumTrueFalse.True && match.team1.detail.isHomeCompetitor != EnumTrueFalse.True ? 2 : 1;
     }
 
     public static int getGuestTeamId(InArenaMatch match)
@@ -460,8 +454,8 @@ public class PlugIn_DB_Library
                 foreach (Player p in team.players)
                 {
                     string shirt = (p.shirtNumber ?? "").Trim();
-                    bool captain = p.setInformation.Any(si => IsTrue(si.captain));
-                    bool rosterLibero = p.setInformation.Any(si => IsTrue(si.libero));
+                    bool captain = p.setInformation.Any(si => si.captain == Captain.True);
+                    bool rosterLibero = p.setInformation.Any(si => si.libero == Libero.TRUE);
                     p.setInformation.Clear();
                     for (int set = 1; set <= currentSet; set++)
                     {

@@ -35,12 +35,25 @@ internal class PlugIn_SE_PublishAPI_Library
     static String ApplicationName = "InArena_VB_PLUGIN";
     static int SE_ExpectedMessageId = 0;
     static String ErrorMessage = "";
-    // In-arena action types and subtypes (the box score's vocabulary) that the stream contract names otherwise or not at all.
+    // In-arena action types and subtypes (the box score's vocabulary) that the stream contract names
+    // otherwise, or not at all (None: the grade stays in the qualifiers and the success flag).
     static readonly Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionType> SE_ActionTypes = new Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionType>(StringComparer.OrdinalIgnoreCase)
-    { { "receive", DataWarehouse.LiveStream.DataContracts.ActionType.Reception }, { "defense", DataWarehouse.LiveStream.DataContracts.ActionType.Dig }, { "freeball", DataWarehouse.LiveStream.DataContracts.ActionType.Dig }, { "onfault", DataWarehouse.LiveStream.DataContracts.ActionType.Point } };
+    {
+        { "receive", DataWarehouse.LiveStream.DataContracts.ActionType.Reception },
+        { "defense", DataWarehouse.LiveStream.DataContracts.ActionType.Dig },
+        { "freeball", DataWarehouse.LiveStream.DataContracts.ActionType.Dig },
+        { "onfault", DataWarehouse.LiveStream.DataContracts.ActionType.Point }
+    };
     static readonly Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionSubtype> SE_SubTypes = new Dictionary<string, DataWarehouse.LiveStream.DataContracts.ActionSubtype>(StringComparer.OrdinalIgnoreCase)
-    { { "ack", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Ace }, { "ark", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Attack }, { "positive", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "veryPoor", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
-      { "attackValid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "attackInvalid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }, { "attackUnread", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None } };
+    {
+        { "ack", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Ace },
+        { "ark", DataWarehouse.LiveStream.DataContracts.ActionSubtype.Attack },
+        { "positive", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
+        { "veryPoor", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
+        { "attackValid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
+        { "attackInvalid", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None },
+        { "attackUnread", DataWarehouse.LiveStream.DataContracts.ActionSubtype.None }
+    };
 
 
     static LiveStreamClient liveStreamClient;
