@@ -1,7 +1,8 @@
 // Stand-in for the SimpleTCP library (line-delimited TCP server and client), used because
 // no package registry reachable here serves SimpleTCP. Only the members the projects call.
-// Each connection is read on its own background thread; strings are UTF-8; incoming data is
-// split on exactly the delimiter bytes set at the time of reading.
+// Each connection is read on its own background thread, but a server raises its events one at a
+// time; strings are UTF-8; incoming data is split on exactly the delimiter bytes set at the time
+// of reading.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -79,6 +80,7 @@ namespace SimpleTCP
     {
         private TcpListener _listener;
         private readonly List<TcpClient> _clients = new List<TcpClient>();
+        private readonly object _raising = new object();
 
         public LineDelimiter Delimiter { get; set; } = (byte)0x13;
         public event EventHandler<TcpClient> ClientConnected;
@@ -107,12 +109,13 @@ namespace SimpleTCP
                 lock (_clients) _clients.Add(client);
                 new Thread(() =>
                 {
-                    ClientConnected?.Invoke(this, client);
-                    LineReader.Run(client, () => Delimiter, m => DelimiterDataReceived?.Invoke(this, m));
+                    lock (_raising) ClientConnected?.Invoke(this, client);
+                    LineReader.Run(client, () => Delimiter, m => { lock (_raising) DelimiterDataReceived?.Invoke(this, m); });
                     bool wasOpen;
                     lock (_clients) wasOpen = _clients.Remove(client);
+                    // Raised while the connection is still open, so handlers can read its endpoint.
+                    if (wasOpen) lock (_raising) ClientDisconnected?.Invoke(this, client);
                     client.Close();
-                    if (wasOpen) ClientDisconnected?.Invoke(this, client);
                 }) { IsBackground = true }.Start();
             }
         }

@@ -157,6 +157,30 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ClientsThatComeAndLeaveTogether_EachGetTheirReplay_AndTheServerRunsOn()
+        {
+            string folder = Built.NewFolder();
+            int port = Built.FreePort();
+            using var server = StartServer(folder, port);
+            using var plugin = Subscribe(port, "se#PLUGIN");
+            Thread.Sleep(300);
+            foreach (var m in new object[] { new Teams { messageId = 1 }, new Officials { messageId = 2 }, new Summary { messageId = 3 } }) plugin.Send(m);
+            Thread.Sleep(500);
+
+            for (int round = 0; round < 10; round++)
+            {
+                var tvs = Enumerable.Range(0, 3).Select(_ => new LineClient(port)).ToList();
+                System.Threading.Tasks.Parallel.ForEach(tvs, c => c.Send(new Parameters { types = "te,of,su#LIVESTATS", fromMessageId = 0 }));
+                Assert.True(Built.WaitFor(() => tvs.All(c => c.Messages.Count(m => (string)m["type"] != LineClient.TypeOf(new Ping())) >= 3), 5000), "round " + round + ": a client missed its replay");
+                System.Threading.Tasks.Parallel.ForEach(tvs, c => c.Dispose());
+            }
+            Thread.Sleep(500);
+            Assert.False(server.Process.HasExited, server.Output);
+            string log = File.ReadAllText(Path.Combine(folder, "logs", "server.log"));
+            Assert.DoesNotContain("Exception", log);
+        }
+
+        [Fact]
         public void PluginGetsTheClientList_AndEveryClientIsPinged()
         {
             string folder = Built.NewFolder();
