@@ -320,7 +320,10 @@ internal class PlugIn_SE_Library
 			_Logger.Info("Start Check Download Speed.");
 
 			IRestResponse response = SEClient.Execute(request);
-			if (response.ErrorException != null) throw response.ErrorException;
+			if (response.ErrorException != null)
+			{
+				throw response.ErrorException;
+			}
 
 			// Get Elapsed Seconds.
 			long elapsedTicks = (DateTime.Now.Ticks - now) / 10000000;

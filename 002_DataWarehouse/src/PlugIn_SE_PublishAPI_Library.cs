@@ -546,9 +546,13 @@ internal class PlugIn_SE_PublishAPI_Library
                     IA_Action.subType = DataWarehouse.LiveStream.DataContracts.ActionSubtype.PeriodBreak.ToString();
                 }
                 if (SE_SubTypes.ContainsKey(IA_Action.subType))
+                {
                     SE_Action.SubType = SE_SubTypes[IA_Action.subType];
+                }
                 else
+                {
                     SE_Action.SubType = (DataWarehouse.LiveStream.DataContracts.ActionSubtype)Enum.Parse(typeof(DataWarehouse.LiveStream.DataContracts.ActionSubtype), IA_Action.subType, true);
+                }
             }
             SE_Action.IsSuccessful = IA_Action.success == Success.TRUE;
 

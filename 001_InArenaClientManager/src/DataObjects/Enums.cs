@@ -307,7 +307,6 @@ namespace DataObjects
     [JsonConverter(typeof(EnumNameJsonConverter))]
     public enum FeedType
     {
-        execution,
         Backup,
         Verification,
         WEBCAST

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using log4net;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.IO;
 
 namespace Code

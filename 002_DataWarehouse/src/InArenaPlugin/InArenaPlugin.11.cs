@@ -574,7 +574,10 @@ namespace Code
                 gm.openDB(sourceDBName);
                 // A missing file sets the error without throwing; it ends the import here with
                 // openDB's text.
-                if (gm.getIsError()) throw new InvalidOperationException(gm.getResultMessage());
+                if (gm.getIsError())
+                {
+                    throw new InvalidOperationException(gm.getResultMessage());
+                }
                 // ImportCommands returns null on a read error instead of throwing. Callers must
                 // handle a null list.
                 return gm.ImportCommands();

@@ -1,6 +1,6 @@
 // Stand-in for the vendor's BooleanJsonConverter, used because the vendor library is not
-// available here. WriteStyle.TrueFalse writes the JSON literals true / false; reading accepts
-// those literals and the strings "true" / "false" (any case).
+// available here. WriteStyle.TrueFalse writes the JSON literals true / false; nothing reads them
+// back.
 using System;
 using Newtonsoft.Json;
 
@@ -33,21 +33,6 @@ namespace GeniusSports.LiveStats.Core.Serialization
                 writer.WriteValue((bool)value);
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-        {
-            switch (reader.TokenType)
-            {
-                case JsonToken.Null:
-                    if (objectType == typeof(bool?))
-                        return null;
-                    throw new JsonSerializationException("Null is not a valid Boolean.");
-                case JsonToken.Boolean:
-                    return (bool)reader.Value;
-                case JsonToken.String:
-                    return bool.Parse(((string)reader.Value).Trim());
-                default:
-                    throw new JsonSerializationException("Unexpected token " + reader.TokenType + " for Boolean.");
-            }
-        }
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { throw new NotSupportedException(); }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the vendor's UtcDateTimeConverter (JSON converter), used because the vendor
-// library is not available here. Writes DateTime / DateTime? as UTC ISO-8601 ("...Z") and reads
-// them back as UTC.
+// library is not available here. Writes DateTime / DateTime? as UTC ISO-8601 ("...Z"); nothing
+// reads them back.
 using System;
 using System.Globalization;
 using Newtonsoft.Json;
@@ -24,21 +24,7 @@ namespace GeniusSports.LiveStats.Core.Serialization
             writer.WriteValue(ToUtc((DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.FFFFFFF'Z'", CultureInfo.InvariantCulture));
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-        {
-            if (reader.TokenType == JsonToken.Null)
-            {
-                if (objectType == typeof(DateTime?))
-                    return null;
-                throw new JsonSerializationException("Null is not a valid DateTime.");
-            }
-            if (reader.TokenType == JsonToken.Date)
-                return ToUtc(reader.Value is DateTimeOffset dto ? dto.UtcDateTime : (DateTime)reader.Value);
-            if (reader.TokenType == JsonToken.String)
-                return DateTime.Parse((string)reader.Value, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-            throw new JsonSerializationException("Unexpected token " + reader.TokenType + " for DateTime.");
-        }
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { throw new NotSupportedException(); }
 
         // Unspecified kind is taken as already UTC; local times are converted.
         private static DateTime ToUtc(DateTime value)

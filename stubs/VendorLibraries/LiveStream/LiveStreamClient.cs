@@ -7,7 +7,6 @@
 //   client -> server  {"op":"message","messageId":N,"type":"..","body":{..message JSON..}}
 //   server -> client  {"op":"ack","messageId":N}         N taken (or already held)
 //   both directions   {"op":"heartbeat"}
-//   server -> client  {"op":"error","error":".."}        text reported by the next Disconnected
 // Connect() returns at once; a background thread first waits (up to 5 s) for handlers to be
 // attached, because the caller attaches them after Connect() returns, then connects (retrying
 // every second while the engine cannot be reached), says hello, waits for the auth reply, raises
@@ -49,7 +48,6 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
         private volatile bool _closing;
         private bool _started;
         private int _disconnectRaised;
-        private string _serverError;
 
         public LiveStreamClient(SocketConnection connection, TimeSpan heartbeatInterval, string fixtureId, string connectionType, string applicationName)
         {
@@ -233,7 +231,7 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
             if (_closing)
                 return;
             Close(false);
-            RaiseDisconnected(kind, _serverError ?? error);
+            RaiseDisconnected(kind, error);
         }
 
         private void Handle(JObject message)
@@ -252,9 +250,6 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
                     WaitAfterSend();
                     Volatile.Write(ref _lastConfirmedMessageId, id);
                     Raise(MessageAcknowledged, new FixtureMessageEventArgs(FixtureId, id));
-                    break;
-                case "error":
-                    _serverError = (string)message["error"];
                     break;
             }
         }
