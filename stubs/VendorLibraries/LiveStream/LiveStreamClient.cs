@@ -230,8 +230,10 @@ namespace GeniusSports.LiveStats.DataWarehouse.LiveStream.Client
             }
             if (_closing)
                 return;
-            Close(false);
+            // Raised before Authenticated turns false, so a caller that sees the lost connection
+            // and calls Disconnect() cannot replace this reason with an empty one.
             RaiseDisconnected(kind, error);
+            Close(false);
         }
 
         private void Handle(JObject message)
