@@ -180,16 +180,20 @@ namespace InArena_ClientManager
                 DateTime currentTimer = DateTime.Now;
                 string pingStr = JsonConvert.SerializeObject(new Ping() { timestampdate = currentTimer });
 
-                foreach(InArenaClient iac in InArenaClients)
+                // The list is held while it is walked, so a client that connects or leaves waits.
+                lock (InArenaClients)
                 {
-                    // Disconnected clients are skipped here but stay in the list until
-                    // RemoveClient is called.
-                    if (iac.Client.Connected)
+                    foreach(InArenaClient iac in InArenaClients)
                     {
-                        if(currentTimer.Subtract(iac.LastPingMessage).TotalSeconds >= 10)
+                        // Disconnected clients are skipped here but stay in the list until
+                        // RemoveClient is called.
+                        if (iac.Client.Connected)
                         {
-                            IAserver.BroadcastLine(pingStr, iac.Client);
-                            iac.LastPingMessage = currentTimer;
+                            if(currentTimer.Subtract(iac.LastPingMessage).TotalSeconds >= 10)
+                            {
+                                IAserver.BroadcastLine(pingStr, iac.Client);
+                                iac.LastPingMessage = currentTimer;
+                            }
                         }
                     }
                 }

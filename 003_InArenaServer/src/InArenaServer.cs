@@ -85,7 +85,7 @@ namespace InArenaServer
 
         private static void processArgs(string[] Arguments)
         {
-            if (Arguments.Length > 0)
+            if (Arguments.Length > 1)
             {
                 if (Arguments[0] == "W_HIDE")
                 {
@@ -230,6 +230,7 @@ namespace InArenaServer
             catch (Exception x)
             {
                 Console.WriteLine("EXCEPTION - Server_LoadSettings: " + x.ToString());
+                throw;
             }
         }
 
@@ -324,8 +325,6 @@ namespace InArenaServer
 
                 // Server
                 IAserver = new SimpleTcpServer();
-                IAserver.Start(Server_Port, true);
-                Server_Logger.Info("Server Socket created.");
                 IAserver.Delimiter = "\r\n";
                 IAserver.ClientConnected += IAserver_ClientConnected;
                 IAserver.ClientDisconnected += IAserver_ClientDisconnected;
@@ -339,6 +338,10 @@ namespace InArenaServer
 
                 // Start Client manager
                 Server_StartClientManager();
+
+                // Listen only once the handlers and the client manager are ready for a client.
+                IAserver.Start(Server_Port, true);
+                Server_Logger.Info("Server Socket created.");
 
                 return true;
             }
@@ -427,6 +430,12 @@ namespace InArenaServer
                         #region << recieve messages from producer/server >>
 
                         BaseMessage message = JsonConvert.DeserializeObject<BaseMessage>(e.MessageString);
+
+                        // Only the plug-in client, once its parameters are valid, clears or sends match data.
+                        if (message.type != MessageType.f_params && !(Sender_Client.IsPlugin && Sender_Client.ParameterReceived))
+                        {
+                            return;
+                        }
 
                         if (LoggingInbound)
                         {

@@ -149,6 +149,15 @@ namespace BackEnd.Tests
             Assert.Equal(LineClient.TypeOf(new MatchInformation()), (string)got[0]["type"]);
             Assert.Equal(LineClient.TypeOf(new Status()), (string)got[1]["type"]);
 
+            // A TV client may neither add match data nor clear what is kept.
+            late.Send(new Teams { messageId = 8 });
+            late.Send(new ClearMemory());
+            Thread.Sleep(500);
+            using var afterTv = Subscribe(port, "te", 0);
+            Assert.True(Built.WaitFor(() => afterTv.OfType(new Teams()).Count >= 2, 3000));
+            Thread.Sleep(300);
+            Assert.Equal(new[] { 1, 3 }, afterTv.OfType(new Teams()).Select(m => (int)m["messageId"]));
+
             producer.Send(new ClearMemory());
             Thread.Sleep(500);
             using var afterClear = Subscribe(port, "st,mi,te,ac,su,box,pbp", 0);
