@@ -121,18 +121,15 @@ internal class PlugIn_SE_Library
 			string fakemtahch_filename = "c:\\temp\\ALTAVAN_fakematch.txt";
 
 			SE_PrematchInfo selist = null;
+			string content = response.Content;
 
-			// When this local file exists, its JSON is used in place of the response body. RAWDATA
-			// still receives the live response content on a 200, so the returned data and RAWDATA
-			// can differ.
+			// When this local file exists, its JSON is used in place of the response body, and
+			// RAWDATA receives that JSON on a 200, so the returned data and RAWDATA agree.
 			if (File.Exists(fakemtahch_filename))
 			{
-				selist = JsonConvert.DeserializeObject<SE_PrematchInfo>(getJsonStringFromFile(fakemtahch_filename), jsonSerializerSettings);
+				content = getJsonStringFromFile(fakemtahch_filename);
 			}
-			else
-			{
-				selist = JsonConvert.DeserializeObject<SE_PrematchInfo>(response.Content, jsonSerializerSettings);
-			}																
+			selist = JsonConvert.DeserializeObject<SE_PrematchInfo>(content, jsonSerializerSettings);
 
 			// Only codes 200 and 400 are handled. Any other meta code falls through to the final
 			// return null with ErrorMSG left as the caller passed it. A null or unparsable body
@@ -141,7 +138,7 @@ internal class PlugIn_SE_Library
 			{
 				case 200:
 					ErrorMSG = "";
-					RAWDATA = response.Content;
+					RAWDATA = content;
 					return selist.response.data;
 				case 400:
 					ErrorMSG = "ERROR: Invalid Match Key.";
@@ -234,16 +231,16 @@ internal class PlugIn_SE_Library
 
 			dynamic myjson = JsonConvert.DeserializeObject(response.Content.ToString());
 
-			// The server time must match "MM/dd/yyyy HH:mm:ss" under the current culture. Any
-			// parse or network failure returns the local DateTime.Now instead.
+			// The server time must match "MM/dd/yyyy HH:mm:ss", with slashes whatever the current
+			// culture. Any parse or network failure returns DateTime.MinValue instead.
 			return DateTime.ParseExact((string)myjson.check,
 						"MM/dd/yyyy HH:mm:ss",
-						System.Globalization.CultureInfo.CurrentCulture);
+						System.Globalization.CultureInfo.InvariantCulture);
 		}
 		catch (Exception ex)
 		{
 			_Logger.Error("CheckInternetConnection: " + ex.ToString());
-			return DateTime.Now;
+			return DateTime.MinValue;
 		}
 
 	}
@@ -269,8 +266,7 @@ internal class PlugIn_SE_Library
 			timeDifference = Math.Abs(timeDifference);
 
 			// The difference is taken against DateTime.UtcNow, so seTimeNow is treated as UTC.
-			// When get_SE_DateTime falls back to local time, the result equals the local UTC
-			// offset, e.g. 3600 s for UTC+1, and that fails the 90 s limit.
+			// When get_SE_DateTime fails it gives DateTime.MinValue, which fails the 90 s limit.
 			_Logger.Info("Check SE Time - Time difference (sec) = " + timeDifference.ToString());
 
 			// Return True if difference less the 90 sec
@@ -325,8 +321,8 @@ internal class PlugIn_SE_Library
 				throw response.ErrorException;
 			}
 
-			// Get Elapsed Seconds.
-			long elapsedTicks = (DateTime.Now.Ticks - now) / 10000000;
+			// Get Elapsed Seconds, with their fraction.
+			double elapsedTicks = (DateTime.Now.Ticks - now) / 10000000.0;
 
 			_Logger.Info("Seconds Elapsed: " + elapsedTicks.ToString());
 
@@ -338,9 +334,7 @@ internal class PlugIn_SE_Library
 
 			if (elapsedTicks > 0)
 			{
-				// size / elapsedTicks is integer division, done before multiplying by 8 and
-				// converting to float. Example: 2,097,152 chars in 2 s gives 1,048,576 * 8 / 1024
-				// / 1024 = 8 Mbps.
+				// Example: 2,097,152 chars in 0.5 s gives 4,194,304 * 8 / 1024 / 1024 = 32 Mbps.
 				Mbps = (float)((size / (elapsedTicks)) * 8) / 1024 / 1024;
 			}
 
@@ -394,7 +388,7 @@ internal class PlugIn_SE_Library
 
 					byte[] buf = new byte[2048];
 					// Send a request to HTTP Engine
-					var sReq = $"POST /check HTTP/1.1 Host: {url}:{iaWebCastPort} Connection: keep-alive\n\n";
+					var sReq = $"POST /check HTTP/1.1\r\nHost: {url}:{iaWebCastPort}\r\nConnection: keep-alive\r\n\r\n";
 					var iReq = Encoding.ASCII.GetBytes(sReq);
 					socket.Send(iReq);
 
@@ -479,12 +473,12 @@ internal class PlugIn_SE_Library
 			var response = SEClient.Execute(request);
 
 			// The reply must be JSON. A non-JSON reply throws and returns false. Otherwise the
-			// method returns true whatever the message says.
+			// method returns whether the server took the results (a 2xx status).
 			dynamic myjson = JsonConvert.DeserializeObject(response.Content.ToString());
 
 			string se_response_message = myjson.message;
 
-			return true;
+			return response.IsSuccessful;
 		}
 		catch (Exception ex)
 		{
@@ -527,13 +521,16 @@ internal class PlugIn_SE_Library
 			// Get Current Seconds
 			long now = DateTime.Now.Ticks;
 
-			// The response is ignored. Only the elapsed time counts, so a rejected upload is still
-			// timed as if it had succeeded.
-			SEClient.Execute(request);
+			// An upload that fails or that the server rejects ends in the catch below.
+			IRestResponse response = SEClient.Execute(request);
+			if (!response.IsSuccessful)
+			{
+				throw response.ErrorException ?? new Exception("Upload rejected: " + response.StatusCode);
+			}
 
 
-			// Get Elapsed Seconds.
-			long elapsedTicks = (DateTime.Now.Ticks - now) / 10000000;
+			// Get Elapsed Seconds, with their fraction.
+			double elapsedTicks = (DateTime.Now.Ticks - now) / 10000000.0;
 
 
 			// Calculate Mbps
@@ -541,8 +538,7 @@ internal class PlugIn_SE_Library
 
 			if (elapsedTicks > 0)
 			{
-				// This uses the same whole-second integer arithmetic as the download test. Uploads
-				// shorter than one second report "0 Mbps".
+				// The same arithmetic as the download test.
 				Mbps = (float)((size / (elapsedTicks)) * 8) / 1024 / 1024;
 			}
 

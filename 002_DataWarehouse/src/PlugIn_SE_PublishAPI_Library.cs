@@ -313,8 +313,10 @@ internal class PlugIn_SE_PublishAPI_Library
                     if (IA_Player.setInformation.Count>=1)
                     {
                         // Starter status always comes from the first set, while captain and
-                        // on-court status come from the current set. A libero is never sent as a
-                        // starter, and is always sent as on court.
+                        // on-court status come from the current set (the first one while no set
+                        // has begun, set number zero). A libero is never sent as a starter, and is
+                        // always sent as on court.
+                        int currentSetIndex = Math.Max(currentSetNumber, 1) - 1;
                         if (IA_Player.setInformation[0].libero == Libero.TRUE)
                         {
                             player.IsStarter = false;
@@ -323,14 +325,14 @@ internal class PlugIn_SE_PublishAPI_Library
                         {
                             player.IsStarter = IA_Player.setInformation[0].starter == Starter.TRUE;
                         }
-                        player.IsCaptain = IA_Player.setInformation[currentSetNumber - 1].captain == Captain.TRUE;
-                        if (IA_Player.setInformation[currentSetNumber - 1].libero == Libero.TRUE)
+                        player.IsCaptain = IA_Player.setInformation[currentSetIndex].captain == Captain.TRUE;
+                        if (IA_Player.setInformation[currentSetIndex].libero == Libero.TRUE)
                         {
                             player.IsOnCourt = true;
                         }
                         else
                         {
-                            player.IsOnCourt = IA_Player.setInformation[currentSetNumber - 1].active == Active.TRUE;
+                            player.IsOnCourt = IA_Player.setInformation[currentSetIndex].active == Active.TRUE;
                         }
                     }
                   

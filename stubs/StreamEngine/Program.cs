@@ -9,8 +9,9 @@
 //   <- {"op":"heartbeat"}                    ignored
 // Each message taken is appended as one JSON line to <records folder>/<fixtureId>.jsonl; the next
 // expected id of a fixture is 1 + the highest recorded id (1 for a new fixture).
-// A connection whose first line starts with "POST /check" gets the health check reply instead
-// (HTTP 200 with {"healthcheck":[{"php":..},{"cache":..}]}, "pass" or "fail").
+// A connection whose first line is the request line "POST /check HTTP/1.1" gets the health check
+// reply instead (HTTP 200 with {"healthcheck":[{"php":..},{"cache":..}]}, "pass" or "fail"); one
+// whose first line starts with "POST /check" but holds more gets HTTP 400, as a web server answers.
 // Usage: StreamEngine <port> <records folder>
 using System;
 using System.Collections.Generic;
@@ -74,7 +75,10 @@ internal static class Program
                     return;
                 if (first.StartsWith("POST /check", StringComparison.Ordinal))
                 {
-                    HealthCheck(stream, peer);
+                    if (first == "POST /check HTTP/1.1")
+                        HealthCheck(stream, peer);
+                    else
+                        stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
                     return;
                 }
                 tcp.ReceiveTimeout = 0;

@@ -308,7 +308,7 @@ namespace BackEnd.Tests
         [Fact]
         public void SetTimesAndScores_FeedTheSummaryAndTheDecider()
         {
-            using var f = new Feed("UPDATE Matches SET MaxSetNumber=2, EndTime=" + (Set1Start + 3600000) + ";");
+            using var f = new Feed("UPDATE Matches SET MaxSetNumber=2, Spectators=NULL, EndTime=" + (Set1Start + 3600000) + ";");
             f.Host("InitMatchInformation");
             f.Wait(() => f.Of(SU).Count == 1);
             f.Host("SetMatchSummary");

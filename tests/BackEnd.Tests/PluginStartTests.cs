@@ -18,6 +18,11 @@ namespace BackEnd.Tests
 
             run.Host.Dispose();
             Assert.True(run.Plugin.Process.WaitForExit(25000), "the plug-in outlived its host");
+
+            // A setting it cannot read stops the start.
+            using var unreadable = new PluginRun(null, "SERVER_TEST_ENVIRONMENT=yes");
+            Assert.True(Built.WaitFor(() => unreadable.Plugin.Output.Contains("Server boot failed"), 10000), unreadable.Plugin.Output);
+            Assert.Empty(unreadable.RepliesOf("setInArenaServerStatus"));
         }
     }
 }

@@ -55,6 +55,15 @@ namespace BackEnd.Tests
             return run;
         }
 
+        /// <summary>Starts the plug-in with one more environment variable (TZ, LC_ALL).</summary>
+        private static PluginRun StartPlugin(string variable, string value)
+        {
+            string before = Environment.GetEnvironmentVariable(variable);
+            Environment.SetEnvironmentVariable(variable, value);
+            try { return StartPlugin(); }
+            finally { Environment.SetEnvironmentVariable(variable, before); }
+        }
+
         /// <summary>Sends a command and returns the next reply of the given command.</summary>
         private static JObject Ask(PluginRun run, string reply, string command, params (string, string)[] parameters)
         {
@@ -202,6 +211,8 @@ namespace BackEnd.Tests
             foreach (string passed in new[] { "InternetPresent", "DownloadSpeed", "UploadSpeed", "SynchTime", "StatsEngineStatus", "PowerStatus" })
                 Assert.True(results.Single(r => r.type == passed).result == "True", passed + " failed: " + results.Single(r => r.type == passed).value);
             Assert.Equal(("There is a connection to stats engine", "True"), results.Where(r => r.type == "StatsEngineStatus").Select(r => (r.value, r.result)).Single());
+            // Over loopback both transfers take well under a second.
+            Assert.DoesNotContain(results, r => (r.type == "DownloadSpeed" || r.type == "UploadSpeed") && r.value == "0 Mbps");
             Assert.Equal(("TV FEED is not running", "False"), results.Where(r => r.type == "TVFeedStatus").Select(r => (r.value, r.result)).Single());
 
             JObject sent = Ask(run, "sentDiagnosticsResult", "SendSystemDiagnostics",
@@ -221,15 +232,31 @@ namespace BackEnd.Tests
         public void PrematchFill_DerivesMissingAndClashingTeamCodes_PrefersUtcTime_AndDropsUnknownOfficials()
         {
             using var services = new RemoteServices();
-            using var run = StartPlugin();
+            using var run = StartPlugin("TZ", "America/Chicago");
             string mid = Retrieve(run, "GRC-2024-0013");
 
             // teamCode "" → first three letters of the name; "riv" clashes (ignoring case) → "iv2".
-            // No matchTimeUTC: matchTime is read as UTC. No competition statistics: "0-0".
-            Assert.Equal(new object[] { "RIV", "iv2", 1L, 0L, 1L, 0L, "0-0", "Canada", new DateTimeOffset(2024, 11, 2, 18, 30, 0, TimeSpan.Zero).ToUnixTimeMilliseconds() },
+            // No matchTimeUTC: matchTime is read as the plug-in's local time (here UTC-5). No
+            // competition statistics: "0-0". An empty gender keeps the default.
+            Assert.Equal(new object[] { "RIV", "iv2", 1L, 0L, 1L, 0L, "0-0", "Canada", new DateTimeOffset(2024, 11, 2, 18, 30, 0, TimeSpan.FromHours(-5)).ToUnixTimeMilliseconds() },
                 PluginRun.Query(run.HostDbFile, "SELECT Code_Team1, Code_Team2, ExibitionTeam1, ExibitionTeam2, NeutralVenue, ConferenceGame, OverallRecordTeam1, Country, Time FROM Matches WHERE _id=" + mid).Single());
             Assert.Equal("Owens:0|Tate:3", string.Join("|", PluginRun.Query(run.HostDbFile, "SELECT LastName, ID_Roles FROM Matches_Officials WHERE id_matches=" + mid).Select(r => string.Join(":", r))));
             // What was written reads back as the server's copy.
+            Assert.Empty(Mismatches(run, mid, out _));
+        }
+
+        [Fact]
+        public void RetrieveMatchFromKey_ALocalMatchFile_IsBothWhatIsWrittenAndTheServerCopy()
+        {
+            using var services = new RemoteServices();
+            using var run = StartPlugin();
+            // The plug-in reads this file name from its working folder in place of the service's answer.
+            File.WriteAllText(Path.Combine(run.Folder, @"c:\temp\ALTAVAN_fakematch.txt"), "{\"response\":{\"meta\":{\"code\":200},\"data\":" +
+                File.ReadAllText(Path.Combine(Built.RepoRoot, "tests", "BackEnd.Tests", "data", "i5", "GRC-2024-0013.json")) + "}}");
+
+            string mid = Retrieve(run, RemoteServices.Key);
+
+            Assert.Equal("Riverton Otters", One(run, "SELECT Name_Team1 FROM Matches WHERE _id=" + mid));
             Assert.Empty(Mismatches(run, mid, out _));
         }
 
@@ -245,9 +272,15 @@ namespace BackEnd.Tests
             {
                 PluginRun.Exec(db, "UPDATE Matches SET MaxSetNumber=3, OverallRecordTeam2='9-7', Country='Canada' WHERE _id=" + mid);
                 PluginRun.Exec(db, "UPDATE Matches_Officials SET FirstName='Nina' WHERE personID=9201");
-                PluginRun.Exec(db, "UPDATE Matches_Players SET ShirtNumber='8' WHERE personID=9001");
+                PluginRun.Exec(db, "UPDATE Matches_Players SET ShirtNumber='8', DOB=0 WHERE personID=9001");
                 PluginRun.Exec(db, "DELETE FROM Matches_Players WHERE personID=9012");
                 PluginRun.Exec(db, "INSERT INTO Matches_Staff (ID_Matches, Team, personID, FirstName, LastName, StaffType) VALUES (" + mid + ", 1, 9199, 'Walt', 'Young', 'Trainer')");
+                // The server copy's first referee has no nickname and no nationality code.
+                var copy = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(One(run, "SELECT Reserved1 FROM Matches_More WHERE ID_Matches=" + mid))));
+                var referee = (JObject)copy["response"]["data"]["officials"][0];
+                referee.Remove("nickName");
+                referee.Remove("nationalityCode");
+                PluginRun.Exec(db, "UPDATE Matches_More SET Reserved1=@r WHERE ID_Matches=" + mid, ("@r", Convert.ToBase64String(Encoding.UTF8.GetBytes(copy.ToString()))));
             }
 
             var list = Mismatches(run, mid, out string inverted);
@@ -256,8 +289,10 @@ namespace BackEnd.Tests
             {
                 ("Country", "United States", "Canada"),
                 ("Official Name", "Owens Nora", "Owens Nina"),
+                ("Official Nationality", "null", "US"),
                 ("Game setup | Playable Game Set", "5", "3"),
                 ("Team Staff", "null", "Young Walt (Lakeside Lakers)"),
+                ("Player Date of birth", "2002-03-14", "null"),
                 ("Player Playing number", "3", "8"),
                 ("Team Overall Statistics", "8-7", "9-7"),
                 ("Player", "Lund Kara (Harbor City Gulls)", "null"),
@@ -288,6 +323,17 @@ namespace BackEnd.Tests
             JObject sent = Ask(run, "sentDiagnosticsResult", "SendSystemDiagnostics",
                 ("keycode", RemoteServices.Key), ("mid", "1"), ("appName", "ScoreDesk"), ("appVersion", "4.2.1"), ("connectionType", "WIFI"));
             Assert.Equal("False", PluginRun.Param(sent, "result"));
+        }
+
+        [Fact]
+        public void SystemDiagnostics_UnderACultureWithAnotherDateSeparator_StillReadTheServerTime()
+        {
+            using var services = new RemoteServices();
+            using var run = StartPlugin("LC_ALL", "ar_SA.UTF-8");
+
+            var results = Diagnose(run);
+
+            Assert.Equal("True", results.Single(r => r.type == "SynchTime").result);
         }
 
         [Fact]

@@ -426,7 +426,7 @@ namespace Code
                         bool adminAdded = true;
                         using (SQLiteCommand cmd = new SQLiteCommand("PRAGMA table_info(\"Commands\")", conn))
                         {
-                            SQLiteDataReader reader = cmd.ExecuteReader();
+                            using SQLiteDataReader reader = cmd.ExecuteReader();
                             int sqldrName = reader.GetOrdinal("Name");
                             while (reader.Read())
                             {
@@ -535,7 +535,7 @@ namespace Code
                     dbConnection.Open();
                     using (SQLiteCommand cmd = new SQLiteCommand(sqlCommand, dbConnection))
                     {
-                        SQLiteDataReader reader = cmd.ExecuteReader();
+                        using SQLiteDataReader reader = cmd.ExecuteReader();
                         GameManager gm = new GameManager();
                         // CreateDB deletes any existing file at destDBName first. Exporting always
                         // replaces the destination and never merges into it.
@@ -709,7 +709,7 @@ namespace Code
         /// The connection string carries the WAL journal mode, so export and import databases open
         /// in WAL mode.
         /// </summary>
-        private String Base_DB_ConnectionString = @"data source={0};version=3;PRAGMA journal_mode=WAL;";
+        private String Base_DB_ConnectionString = @"data source={0};version=3;Journal Mode=WAL;";
         private String DB_ConnectionString = "";
 
         private String DestDB_FullFileName = "";

@@ -96,11 +96,10 @@ namespace InArenaPlugin
 						match_Mismatch_List.Add(wrongReceived);
 					}
 
-					// serverDOB is read from the local player's date, not the server one, so a
-					// birth-date difference is only reported when the local value converts to more
-					// than 3600000. A local date at or near the conversion's zero point is treated
-					// as unset and never raised against the server.
-					long serverDOB = PlugIn_DB_Library.ConvertDateTimeToLong(currentPerson.dob);
+					// A birth-date difference is only reported when the server date converts to more
+					// than 3600000. A server date at or near the conversion's zero point is treated
+					// as unset and never raised against the local one.
+					long serverDOB = PlugIn_DB_Library.ConvertDateTimeToLong(originalPlayers[i].dob);
 					if (PlugIn_DB_Library.ConvertDateTimeToLong(originalPlayers[i].dob) != PlugIn_DB_Library.ConvertDateTimeToLong(currentPerson.dob) && serverDOB > 3600000)
 					{
 						MatchMismatch wrongReceived = new MatchMismatch();
@@ -367,9 +366,8 @@ namespace InArenaPlugin
 
 						match_Mismatch_List.Add(wrongReceived);
 					}
-					// Equals is called directly on the server's nationalityCode and nickName, so
-					// these two checks expect non-null server values.
-					if (!originalReferees[i].nationalityCode.Equals(currentReferee.nationalityCode))
+					// A missing (null) nationality code or nickname compares as an empty one.
+					if (!PlugIn_DB_Library.GetValueOrNull(originalReferees[i].nationalityCode).Equals(PlugIn_DB_Library.GetValueOrNull(currentReferee.nationalityCode)))
 					{
 						MatchMismatch wrongReceived = new MatchMismatch();
 						wrongReceived.identification = originalReferees[i].familyName + " " + originalReferees[i].firstName;
@@ -380,7 +378,7 @@ namespace InArenaPlugin
 						match_Mismatch_List.Add(wrongReceived);
 					}
 
-					if (!originalReferees[i].nickName.Equals(currentReferee.nickName))
+					if (!PlugIn_DB_Library.GetValueOrNull(originalReferees[i].nickName).Equals(PlugIn_DB_Library.GetValueOrNull(currentReferee.nickName)))
 					{
 						MatchMismatch wrongReceived = new MatchMismatch();
 						wrongReceived.identification = originalReferees[i].familyName + " " + originalReferees[i].firstName;

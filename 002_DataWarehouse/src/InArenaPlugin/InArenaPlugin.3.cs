@@ -43,9 +43,12 @@ namespace InArenaPlugin
                 TempServerPluginMatch.matchInfo.competition.competitionNameInternational = matchData.matchInformation.competition.competitionNameInternational;
                 TempServerPluginMatch.matchInfo.competition.externalId = matchData.matchInformation.competition.externalId;
                 TempServerPluginMatch.matchInfo.competition.twitter = matchData.matchInformation.competition.twitter;
-                // No empty-string guard exists here, unlike ageGroup and standard. Gender must be
-                // an exact AgeGroup-style enum name, or Enum.Parse throws.
-                TempServerPluginMatch.matchInfo.competition.gender = (Gender)Enum.Parse(typeof(Gender), matchData.matchInformation.competition.gender);
+                // As for ageGroup and standard, an empty gender keeps the default. Any other value
+                // must be an exact Gender name, or Enum.Parse throws.
+                if (!matchData.matchInformation.competition.gender.Equals(""))
+                {
+                    TempServerPluginMatch.matchInfo.competition.gender = (Gender)Enum.Parse(typeof(Gender), matchData.matchInformation.competition.gender);
+                }
                 TempServerPluginMatch.matchInfo.competition.year = matchData.matchInformation.competition.year;
                 // The neutral-venue and conference flags are reset and set only when a competition
                 // is present, even though they read from the match section. Without a competition
@@ -122,12 +125,12 @@ namespace InArenaPlugin
                 }
                 else if (!matchData.matchInformation.match.matchTime.Equals(""))
                 {
-                    TempServerPluginMatch.matchInfo.match.matchTime = DateTime.ParseExact(matchData.matchInformation.match.matchTime, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    TempServerPluginMatch.matchInfo.match.matchTime = DateTime.ParseExact(matchData.matchInformation.match.matchTime, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal);
                 }
                 // ParseExact yields a DateTime of unspecified kind, and ToLocalTime treats that
-                // kind as UTC. So both matchTimeUTC and the matchTime fallback are shifted by the
-                // local offset. When both strings are empty, the model's existing matchTime is the
-                // value converted.
+                // kind as UTC, so matchTimeUTC is shifted by the local offset. The matchTime
+                // fallback is read as local time and stays as it is. When both strings are empty,
+                // the model's existing matchTime is the value converted.
                 TempServerPluginMatch.matchInfo.match.matchTime = TempServerPluginMatch.matchInfo.match.matchTime.ToLocalTime();
                 TempServerPluginMatch.matchInfo.match.matchId = matchData.matchInformation.match.matchId;
                 TempServerPluginMatch.matchInfo.match.matchName = matchData.matchInformation.match.matchName;

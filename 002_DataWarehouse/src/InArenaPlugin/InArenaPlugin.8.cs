@@ -305,9 +305,12 @@ namespace InArenaPlugin
                             {
                                 while (dataReader.Read())
                                 {
-                                    // This reads Spectators without a NULL check, unlike the
-                                    // game-info read.
-                                    ServerPluginMatch.matchsummary.attendance = Convert.ToInt32(dataReader["Spectators"]);
+                                    // As in the game-info read, a NULL Spectators value leaves
+                                    // the previous attendance.
+                                    if (!dataReader.IsDBNull(dataReader.GetOrdinal("Spectators")))
+                                    {
+                                        ServerPluginMatch.matchsummary.attendance = Convert.ToInt32(dataReader["Spectators"]);
+                                    }
                                     GameSetInformations gameInfo = GameSetInformations.getInstance();
                                     // The start time comes from set 1 in the shared game state,
                                     // not from the database row.

@@ -774,9 +774,8 @@ namespace InArenaPlugin
 
                 infoitem = new DeviceInformation();
                 infoitem.item = "USER_PC_TIMEZONE";
-                // This reports the daylight-saving name of the local zone whether or not daylight
-                // time is in effect.
-                infoitem.value = TimeZoneInfo.Local.DaylightName;
+                // The name of the local zone's time now in effect: daylight-saving or standard.
+                infoitem.value = TimeZoneInfo.Local.IsDaylightSavingTime(DateTime.Now) ? TimeZoneInfo.Local.DaylightName : TimeZoneInfo.Local.StandardName;
                 results_info.deviceinformation.Add(infoitem);
             }
         }

@@ -443,9 +443,8 @@ namespace InArenaPlugin
                     // current default is written back, so a missing key is filled in on first run.
                     if (Settings.Read("SERVER_CONFIG", "SERVER_PORT") != "")
                     {
-                        // A non-numeric port makes int.Parse throw. The catch below only prints
-                        // the error, so later keys are not read and keep their defaults, and
-                        // Server_Config still reports success.
+                        // A non-numeric port makes int.Parse throw. The catch below prints the
+                        // error and passes it on, so Server_Config reports the failure.
                         Server_Port = int.Parse(Settings.Read("SERVER_CONFIG", "SERVER_PORT"));
                     }
                     else
@@ -513,7 +512,7 @@ namespace InArenaPlugin
                     {
                         DB_Path = Settings.Read("SERVER_CONFIG", "PATH_DOCUMENTS");
                         DB_ConnectionString = "data source=" + DB_Path + DB_Name + ";version=3;";
-                        Plugin_DB_ConnectionString = "data source=" + DB_Path + Plugin_DB_Name + ";version=3;PRAGMA journal_mode=WAL;";
+                        Plugin_DB_ConnectionString = "data source=" + DB_Path + Plugin_DB_Name + ";version=3;Journal Mode=WAL;";
                     }
                     else
                     {
@@ -544,6 +543,7 @@ namespace InArenaPlugin
             catch (Exception excpt)
             {
                 Console.WriteLine("EXCEPTION - Server_LoadSettings: " + excpt.ToString());
+                throw;
             }
         }
 
