@@ -44,14 +44,14 @@ namespace InArena_ClientManager
             // A client that sends no valid request within five seconds of construction is cut off
             // when this fires.
             _ParametersTimer = new Timer(5000);
-            _ParametersTimer.Elapsed += ITimer_Elapsed;
+            _ParametersTimer.Elapsed += ParametersTimer_Elapsed;
             // The check runs once. A valid request that arrives later does not re-arm the timer.
             _ParametersTimer.AutoReset = false;
             _ParametersTimer.Enabled = true;
             _ParametersTimer.Start();
         }
 
-        private void ITimer_Elapsed(object sender, ElapsedEventArgs e)
+        private void ParametersTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             if (!_ParameterReceived)
             {

@@ -73,7 +73,7 @@ namespace InArena_ClientManager
             _Logger = Server_Logger;
         }
 
-        public void ValidateParameters(InArenaClient ClientToValidate, Parameters mSG)
+        public void ValidateParameters(InArenaClient ClientToValidate, Parameters Params)
         {
 
             bool validParametersMessageTypes = true;
@@ -81,11 +81,9 @@ namespace InArena_ClientManager
 
             // The types string holds message kinds, then an optional '#' and scoring systems, as
             // in "se,box#LIVESTATS". More than one '#' makes both parts invalid.
-            if (mSG.types.Split('#').Count() <= 2)
+            if (Params.types.Split('#').Count() <= 2)
             {
-                string[] messageTypes = new string[0];
-
-                messageTypes = mSG.types.Split('#')[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] messageTypes = Params.types.Split('#')[0].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 // An empty message-kind list, as in "#LIVESTATS", is still valid and subscribes to
                 // the default kinds.
@@ -108,11 +106,11 @@ namespace InArena_ClientManager
 
                 string[] statisticianTypes = new string[0];
 
-                if (mSG.types.Split('#').Count() == 2)
+                if (Params.types.Split('#').Count() == 2)
                 {
                     // Empty entries are kept here, so a trailing "#" yields one empty name that
                     // fails the check below.
-                    statisticianTypes = mSG.types.Split('#')[1].Split(',');
+                    statisticianTypes = Params.types.Split('#')[1].Split(',');
                 }
 
                 // The subscription is replaced only when every kind is known, so one unknown kind
@@ -151,7 +149,7 @@ namespace InArena_ClientManager
             ClientToValidate.ParameterReceived = validParametersMessageTypes;
             ClientToValidate.IsStatisticClient = validParametersStatisticianTypes;
             // This is set whatever the validation outcome, including for rejected strings.
-            ClientToValidate.PlayByPlayOnConnect = mSG.playByPlayOnConnect != 0;
+            ClientToValidate.PlayByPlayOnConnect = Params.playByPlayOnConnect != 0;
         }
 
         public void StartPingClients()
