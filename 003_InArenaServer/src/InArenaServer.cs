@@ -95,7 +95,7 @@ namespace InArenaServer
                 WDirectory = Arguments[1];
 
                 Settings_FName = WDirectory + "/ServerParams.ini";
-                Server_LogFolder = WDirectory + "/IAServerLogs/"; ;
+                Server_LogFolder = WDirectory + "/IAServerLogs/";
             }
             else
             {
@@ -163,68 +163,68 @@ namespace InArenaServer
         {
             try
             {
-                INI_File INIStuff = new INI_File(Settings_FName);
+                INI_File Settings = new INI_File(Settings_FName);
 
-                if (File.Exists(INIStuff.FilePath))
+                if (File.Exists(Settings.FilePath))
                 {
                     // Server Port
-                    if (INIStuff.Read("SERVER_CONFIG", "SERVER_PORT") != "")
+                    if (Settings.Read("SERVER_CONFIG", "SERVER_PORT") != "")
                     {
-                        Server_Port = int.Parse(INIStuff.Read("SERVER_CONFIG", "SERVER_PORT"));
+                        Server_Port = int.Parse(Settings.Read("SERVER_CONFIG", "SERVER_PORT"));
                     }
                     else
                     {
-                        INIStuff.Write("SERVER_CONFIG", "SERVER_PORT", Server_Port.ToString());
+                        Settings.Write("SERVER_CONFIG", "SERVER_PORT", Server_Port.ToString());
                     }
 
                     // PASSWORD
-                    if (INIStuff.Read("SERVER_CONFIG", "PASSWORD") != "")
+                    if (Settings.Read("SERVER_CONFIG", "PASSWORD") != "")
                     {
-                        Server_Password = INIStuff.Read("SERVER_CONFIG", "PASSWORD");
+                        Server_Password = Settings.Read("SERVER_CONFIG", "PASSWORD");
                     }
                     else
                     {
-                        INIStuff.Write("SERVER_CONFIG", "PASSWORD", Server_Password);
+                        Settings.Write("SERVER_CONFIG", "PASSWORD", Server_Password);
                     }
 
                     // Log Folder
-                    if (INIStuff.Read("SERVER_CONFIG", "LOG_FOLDER") != "")
+                    if (Settings.Read("SERVER_CONFIG", "LOG_FOLDER") != "")
                     {
-                        Server_LogFolder = INIStuff.Read("SERVER_CONFIG", "LOG_FOLDER");
+                        Server_LogFolder = Settings.Read("SERVER_CONFIG", "LOG_FOLDER");
                     }
                     else
                     {
-                        INIStuff.Write("SERVER_CONFIG", "LOG_FOLDER", Server_LogFolder);
+                        Settings.Write("SERVER_CONFIG", "LOG_FOLDER", Server_LogFolder);
                     }
 
                     // Log FileName
-                    if (INIStuff.Read("SERVER_CONFIG", "LOG_FNAME") != "")
+                    if (Settings.Read("SERVER_CONFIG", "LOG_FNAME") != "")
                     {
-                        Server_LogFName = INIStuff.Read("SERVER_CONFIG", "LOG_FNAME");
+                        Server_LogFName = Settings.Read("SERVER_CONFIG", "LOG_FNAME");
                     }
                     else
                     {
-                        INIStuff.Write("SERVER_CONFIG", "LOG_FNAME", Server_LogFName);
+                        Settings.Write("SERVER_CONFIG", "LOG_FNAME", Server_LogFName);
                     }
 
                     // Log Threshold
-                    if (INIStuff.Read("SERVER_CONFIG", "LOG_THRESOLD") != "")
+                    if (Settings.Read("SERVER_CONFIG", "LOG_THRESOLD") != "")
                     {
-                        Server_LogThreshold = INIStuff.Read("SERVER_CONFIG", "LOG_THRESOLD");
+                        Server_LogThreshold = Settings.Read("SERVER_CONFIG", "LOG_THRESOLD");
                     }
                     else
                     {
-                        INIStuff.Write("SERVER_CONFIG", "LOG_THRESOLD", Server_LogThreshold);
+                        Settings.Write("SERVER_CONFIG", "LOG_THRESOLD", Server_LogThreshold);
                     }
                 }
                 else
                 {
                     // CREATE FILE WITH DEFAULT VALUES
-                    INIStuff.Write("SERVER_CONFIG", "SERVER_PORT", Server_Port.ToString());
-                    INIStuff.Write("SERVER_CONFIG", "PASSWORD", Server_Password);
-                    INIStuff.Write("SERVER_CONFIG", "LOG_THRESOLD", Server_LogThreshold);
-                    INIStuff.Write("SERVER_CONFIG", "LOG_FOLDER", Server_LogFolder);
-                    INIStuff.Write("SERVER_CONFIG", "LOG_FNAME", Server_LogFName);
+                    Settings.Write("SERVER_CONFIG", "SERVER_PORT", Server_Port.ToString());
+                    Settings.Write("SERVER_CONFIG", "PASSWORD", Server_Password);
+                    Settings.Write("SERVER_CONFIG", "LOG_THRESOLD", Server_LogThreshold);
+                    Settings.Write("SERVER_CONFIG", "LOG_FOLDER", Server_LogFolder);
+                    Settings.Write("SERVER_CONFIG", "LOG_FNAME", Server_LogFName);
                 }
             }
             catch (Exception x)
@@ -371,9 +371,7 @@ namespace InArenaServer
             // Fill Client List
             ClientsInfo clInfo = new ClientsInfo();
 
-            var _clientList = IAClientManager.InArenaClients;
-
-            foreach (var item in _clientList)
+            foreach (var item in IAClientManager.InArenaClients)
             {
                 if (item.IsPlugin)
                     continue;
@@ -393,9 +391,7 @@ namespace InArenaServer
             }
 
             // Send to PlugIn(s)
-            var _pluginClients = IAClientManager.InArenaClients.FindAll(x => x.IsPlugin == true);
-
-            foreach (InArenaClient item in _pluginClients)
+            foreach (InArenaClient item in IAClientManager.InArenaClients.FindAll(x => x.IsPlugin == true))
             {
                 Console.WriteLine("Send Clients Info to \"PLUGIN\" client...");
 
@@ -527,13 +523,13 @@ namespace InArenaServer
                                 DataObjects.Action IA_Action = JsonConvert.DeserializeObject<DataObjects.Action>(e.MessageString);
                                 if (LoggingInbound)
                                 {
-                                    string foo = "(" + IA_Action.actionNumber.ToString() + ") " + IA_Action.actionType + ":" + IA_Action.subType + " [";
+                                    string actionText = "(" + IA_Action.actionNumber.ToString() + ") " + IA_Action.actionType + ":" + IA_Action.subType + " [";
                                     foreach (string q in IA_Action.qualifiers)
                                     {
-                                        foo += q + " ";
+                                        actionText += q + " ";
                                     };
-                                    foo += "] " + IA_Action.gameSet.ToString() + " : " + IA_Action.score1 + " - " + IA_Action.score2;
-                                    Server_Logger.Info("Received action - " + foo);
+                                    actionText += "] " + IA_Action.gameSet.ToString() + " : " + IA_Action.score1 + " - " + IA_Action.score2;
+                                    Server_Logger.Info("Received action - " + actionText);
                                 }
 
                                 if (IA_Action.forwardToClients)
@@ -657,14 +653,7 @@ namespace InArenaServer
             {
                 lock (Received_Messages)
                 {
-                    List<BaseMessage> Received_Messages_copy = new List<BaseMessage>();
-
-                    if (Received_Messages != null)
-                    {
-                        Received_Messages_copy = Received_Messages;
-                    }
-
-                    foreach (BaseMessage item in Received_Messages_copy)
+                    foreach (BaseMessage item in Received_Messages)
                     {
                         var ser = JsonConvert.SerializeObject(item, Formatting.None, new DecimalJsonConverter());
 
@@ -739,15 +728,8 @@ namespace InArenaServer
             {
                 lock (Received_Messages)
                 {
-                    List<BaseMessage> Received_Messages_copy = new List<BaseMessage>();
-
-                    if (Received_Messages != null)
-                    {
-                        Received_Messages_copy = Received_Messages;
-                    }
-
                     List<DataObjects.Playbyplay> tempList = new List<DataObjects.Playbyplay>();
-                    foreach (BaseMessage item in Received_Messages_copy)
+                    foreach (BaseMessage item in Received_Messages)
                     {
                         if (item is DataObjects.Playbyplay)
                         {
@@ -781,15 +763,8 @@ namespace InArenaServer
             {
                 lock (Received_Messages)
                 {
-                    List<BaseMessage> Received_Messages_copy = new List<BaseMessage>();
-
-                    if (Received_Messages != null)
-                    {
-                        Received_Messages_copy = Received_Messages;
-                    }
-
                     List<DataObjects.Boxscore> tempList = new List<DataObjects.Boxscore>();
-                    foreach (BaseMessage item in Received_Messages_copy)
+                    foreach (BaseMessage item in Received_Messages)
                     {
                         if (item is DataObjects.Boxscore)
                         {
