@@ -61,10 +61,10 @@ namespace InArenaPlugin
 					// "AnnLee"... no, they give "LeeAnn" and "LeAnne", which differ, but a letter
 					// moved across the boundary, such as "Lee"+"Ann" against "Le"+"eAnn", gives
 					// "LeeAnn" both times and is not reported.
-					string currentFullname = originalPlayers[i].familyName + originalPlayers[i].firstName;
-					string receivedFullname = currentPerson.familyName + currentPerson.firstName;
+					string serverFullname = originalPlayers[i].familyName + originalPlayers[i].firstName;
+					string localFullname = currentPerson.familyName + currentPerson.firstName;
 
-					if (!currentFullname.Equals(receivedFullname))
+					if (!serverFullname.Equals(localFullname))
 					{
 						MatchMismatch wrongReceived = new MatchMismatch();
 						wrongReceived.identification = originalPlayers[i].familyName + " " + originalPlayers[i].firstName + " (" + TeamName + ")";
@@ -130,7 +130,7 @@ namespace InArenaPlugin
 						match_Mismatch_List.Add(wrongReceived);
 					}
 
-					SetInformation setInfo, liveStatSetInfo = null;
+					SetInformation setInfo, liveStatSetInfo;
 					setInfo = null;
 					liveStatSetInfo = null;
 					// Only the first entry of each setInformation list is compared. The Count
@@ -353,10 +353,10 @@ namespace InArenaPlugin
 				Referee currentReferee = currentReferees.Find((Referee item) => item.personId == originalReferees[i].personId);
 				if (currentReferee != null)
 				{
-					string currentFullname = originalReferees[i].familyName + originalReferees[i].firstName;
-					string receivedFullname = currentReferee.familyName + currentReferee.firstName;
+					string serverFullname = originalReferees[i].familyName + originalReferees[i].firstName;
+					string localFullname = currentReferee.familyName + currentReferee.firstName;
 
-					if (!currentFullname.Equals(receivedFullname))
+					if (!serverFullname.Equals(localFullname))
 					{
 						MatchMismatch wrongReceived = new MatchMismatch();
 						wrongReceived.identification = originalReferees[i].familyName + " " + originalReferees[i].firstName;

@@ -279,7 +279,7 @@ namespace InArenaPlugin
             }
         }
 
-        private static void addOperator(List<DataObjects.Operator> PlugInOfficials, Code.PrematchInfo.Official official_member)
+        private static void addOperator(List<DataObjects.Operator> PlugInOperators, Code.PrematchInfo.Official official_member)
         {
             DataObjects.Operator tempoperator = new DataObjects.Operator();
             tempoperator.externalId = official_member.externalId;
@@ -299,7 +299,7 @@ namespace InArenaPlugin
             tempoperator.TVName = official_member.TVName;
             
             tempoperator.type = PlugIn_SE_Library.getLS_OperatorType_From_IA_OperatorType(official_member.staffType);
-            PlugInOfficials.Add(tempoperator);
+            PlugInOperators.Add(tempoperator);
         }
 
         private static void addOfficial(List<DataObjects.Referee> PlugInOfficials, Code.PrematchInfo.Official official_member)
@@ -608,8 +608,7 @@ namespace InArenaPlugin
 
                 DataObjects.PluginCommandParameters paramObj2 = new DataObjects.PluginCommandParameters();
                 paramObj2.ParamName = "mismatch_list";
-                string temp = JsonConvert.SerializeObject(match_Mismatch_List);
-                paramObj2.ParamValue = temp;
+                paramObj2.ParamValue = JsonConvert.SerializeObject(match_Mismatch_List);
                 Parent_Command.Parameters.Add(paramObj2);
 
                 DataObjects.PluginCommandParameters paramObj3 = new DataObjects.PluginCommandParameters();

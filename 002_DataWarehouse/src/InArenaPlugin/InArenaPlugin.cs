@@ -520,17 +520,17 @@ namespace InArenaPlugin
             string resultMSG = "";
 
             //Recover information from DB
-            using (SQLiteCommand fmd = new SQLiteCommand("select * from Matches_More where ID_Matches=@matchID", dBConnection))
+            using (SQLiteCommand cmd = new SQLiteCommand("select * from Matches_More where ID_Matches=@matchID", dBConnection))
             {
-                fmd.Parameters.AddWithValue("@matchID", matchID);
-                using (SQLiteDataReader ve = fmd.ExecuteReader())
+                cmd.Parameters.AddWithValue("@matchID", matchID);
+                using (SQLiteDataReader reader = cmd.ExecuteReader())
                 {
                     // If more than one row matches, the last one wins. With no rows resultMSG
                     // stays empty and an empty match is returned.
-                    while (ve.Read())
+                    while (reader.Read())
                     {
                         // The cast throws if Reserved1 is NULL in the database.
-                        resultMSG = (string)ve["Reserved1"];
+                        resultMSG = (string)reader["Reserved1"];
 
                         //Decode Base64
                         resultMSG = PlugIn_DB_Library.Base64Decode(resultMSG);
@@ -651,14 +651,14 @@ namespace InArenaPlugin
             using (SQLiteConnection dBConnection = new SQLiteConnection(DB_ConnectionString))
             {
                 dBConnection.OpenEncrypted();
-                using (SQLiteCommand fmd = new SQLiteCommand("select SystemCheckResult from Matches where _id=@matchID", dBConnection))
+                using (SQLiteCommand cmd = new SQLiteCommand("select SystemCheckResult from Matches where _id=@matchID", dBConnection))
                 {
-                    fmd.Parameters.AddWithValue("@matchID", matchID);
-                    using (SQLiteDataReader ve = fmd.ExecuteReader())
+                    cmd.Parameters.AddWithValue("@matchID", matchID);
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
-                        while (ve.Read())
+                        while (reader.Read())
                         {
-                            resultMSG = (string)ve["SystemCheckResult"];
+                            resultMSG = (string)reader["SystemCheckResult"];
                             // The stored text uses "_" in place of double quotes. For example _OS_
                             // becomes "OS" before it is parsed. Any real underscore in a value is
                             // turned into a quote as well.
@@ -790,12 +790,12 @@ namespace InArenaPlugin
             compareMatchTeam(currentPluginMatch.team1, originalInArenaMatch.team1, match_Mismatch_List);
             compareMatchTeam(currentPluginMatch.team2, originalInArenaMatch.team2, match_Mismatch_List);
 
-            // same_sides is true when the teams appear swapped compared with the server copy. It
+            // teams_inverted is true when the teams appear swapped compared with the server copy. It
             // reads the static OriginalInArenaMatch, not the parameter.
-            bool same_sides = (currentPluginMatch.team1.detail.teamCode == OriginalInArenaMatch.team2.detail.teamCode &&
-                               currentPluginMatch.team2.detail.teamCode == OriginalInArenaMatch.team1.detail.teamCode);
+            bool teams_inverted = (currentPluginMatch.team1.detail.teamCode == OriginalInArenaMatch.team2.detail.teamCode &&
+                                   currentPluginMatch.team2.detail.teamCode == OriginalInArenaMatch.team1.detail.teamCode);
 
-            Send_MatchMismatchResult_ToLS(matchID, match_Mismatch_List, same_sides);
+            Send_MatchMismatchResult_ToLS(matchID, match_Mismatch_List, teams_inverted);
 
         }
         private static void compareMatchTeam(Team currentTeam, Team originalTeam, List<MatchMismatch> match_Mismatch_List)
