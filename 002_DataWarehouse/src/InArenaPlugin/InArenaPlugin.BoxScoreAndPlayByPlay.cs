@@ -389,8 +389,7 @@ namespace InArenaPlugin
                     {
                         // The entry is a converted copy. Deletion below finds it again by
                         // actionNumber, so the conversion must keep actionNumber.
-                        DataObjects.Playbyplay_Action tmpTwitterAction = ActionToPBP_Action(PBP_Action);
-                        ServerPluginPlayByPlay.actions.Add(tmpTwitterAction);
+                        ServerPluginPlayByPlay.actions.Add(ActionToPBP_Action(PBP_Action));
                     }
                     break;
                 case DataObjects.PBP_Action_ProcessingType.DELETE:

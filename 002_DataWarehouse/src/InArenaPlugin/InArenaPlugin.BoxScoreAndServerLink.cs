@@ -242,7 +242,7 @@ namespace InArenaPlugin
                 // alone. The two branches therefore never both apply to one call.
                 case "sPointsFromBlock":
                     //If team, Block by Team
-                    if (actionType == 12)
+                    if (actionType == (int)SportActionType.ONFAULT)
                     {
                         TTotal.sPointsFromBlock += (decimal)value;
                         TSTotal.sPointsFromBlock += (decimal)value;
@@ -659,7 +659,7 @@ namespace InArenaPlugin
         /// </summary>
         private static Playbyplay_Action ActionToPBP_Action(DataObjects.Action PBP_Action)
         {
-            Playbyplay_Action Pbp_Act = new Playbyplay_Action
+            return new Playbyplay_Action
             {
                 actionNumber = PBP_Action.actionNumber,
                 teamNumber = PBP_Action.teamNumber,
@@ -680,8 +680,6 @@ namespace InArenaPlugin
                 score1 = PBP_Action.score1,
                 score2 = PBP_Action.score2
             };
-
-            return Pbp_Act;
         }
 
         /// <summary>
