@@ -32,8 +32,8 @@ namespace InArenaPlugin
             {
                 switch (operation)
                 {
-                    case 0:
-                    case 3:
+                    case OPERATION_CREATE:
+                    case OPERATION_CREATE_POST:
                         List<DataObjects.Action> actions = new List<DataObjects.Action>();
 
                         // Record the new or updated action in our local list
@@ -56,7 +56,7 @@ namespace InArenaPlugin
                                 // Actions replayed from the archive rebuild local state without
                                 // being pushed to clients again.
                                 action.forwardToClients = !IsLoadingArchive;
-                                if (operation == 3)
+                                if (operation == OPERATION_CREATE_POST)
                                 {
                                     // For operation 3, the action's own time is used as its
                                     // inserted time.
@@ -204,7 +204,7 @@ namespace InArenaPlugin
                             // To fill the pbp_deleted with the relateds messages
                             else if (updatedAction.actionType.ToUpper().Equals(DataObjects.SportActionType.period_end.ToString()) == true)
                             {
-                                int numTypeActions = getSentSportActionType(matchID, actionNumber);
+                                int numTypeActions = getSentSportActionCount(matchID, actionNumber);
                                 // The loop bounds use the count of sport actions the original
                                 // command sent. For example, a count of 2 for action 40 also
                                 // removes action 41 from the statistics.
@@ -290,7 +290,7 @@ namespace InArenaPlugin
                             // The related-message count is read before any state changes, because
                             // the loops below use it to know how many following action numbers
                             // belong to this one.
-                            int numTypeActions = getSentSportActionType(matchID, actionNumber);
+                            int numTypeActions = getSentSportActionCount(matchID, actionNumber);
 
                             actionDesc = "(" + existingAction.actionNumber.ToString() + ") " + existingAction.actionType + ":" + existingAction.subType + " [";
                             foreach (string qu in existingAction.qualifiers)
@@ -480,7 +480,7 @@ namespace InArenaPlugin
 
                             // We have not this action (insertion) and we must send the same number of FAKE packets
 
-                            int numTypeActions = getSentSportActionType(matchID, actionNumber);
+                            int numTypeActions = getSentSportActionCount(matchID, actionNumber);
 
                             if (ProcessVerbose == true) Server_Logger.Info("## FAKE_ACTION DELETETION (# " + numTypeActions.ToString() + ") AN: " + actionNumber.ToString());
 
@@ -536,7 +536,7 @@ namespace InArenaPlugin
         /// queued message for this action number. The result is never below 1, whether the message
         /// or the Commands row is missing.
         /// </summary>
-        private static int getSentSportActionType(int matchID, int actionNumber)
+        private static int getSentSportActionCount(int matchID, int actionNumber)
         {
             int SportActions_Size = 1;
 

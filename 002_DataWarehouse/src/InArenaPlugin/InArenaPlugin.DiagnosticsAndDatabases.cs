@@ -173,7 +173,7 @@ namespace InArenaPlugin
                     test_result = true;
                     // Power status always reports success. The result text only tells AC from
                     // BATTERY, and an Unknown line status is shown as AC.
-                    if ((byte)state.ACLineStatus == (byte)ACLineStatus.Offline)
+                    if (state.ACLineStatus == ACLineStatus.Offline)
                     {
                         resulttext = "BATTERY";
                     }
@@ -191,7 +191,7 @@ namespace InArenaPlugin
                     test_result = true;
                     // The battery check fails only when running on battery below 50 percent. On AC
                     // power any charge level passes, and the percentage is still reported.
-                    if ((byte)state.ACLineStatus == (byte)ACLineStatus.Offline && state.BatteryLifePercent < 50)
+                    if (state.ACLineStatus == ACLineStatus.Offline && state.BatteryLifePercent < 50)
                     {
                         test_result = false;
                     }
@@ -422,8 +422,8 @@ namespace Code
                         // The flags start true and are cleared when the column is found. A column
                         // missing from table_info is therefore added with ALTER TABLE, which
                         // upgrades tables made before those columns existed.
-                        bool sportAdded = true;
-                        bool adminAdded = true;
+                        bool sportMissing = true;
+                        bool adminMissing = true;
                         using (SQLiteCommand cmd = new SQLiteCommand("PRAGMA table_info(\"Commands\")", conn))
                         {
                             using SQLiteDataReader reader = cmd.ExecuteReader();
@@ -432,23 +432,23 @@ namespace Code
                             {
                                 if (reader.GetString(sqldrName).Equals("SportActions"))
                                 {
-                                    sportAdded = false;
+                                    sportMissing = false;
                                 }
                                 if (reader.GetString(sqldrName).Equals("AdminActions"))
                                 {
-                                    adminAdded = false;
+                                    adminMissing = false;
                                 }
 
                             }
                         }
-                        if (sportAdded)
+                        if (sportMissing)
                         {
                             using (SQLiteCommand cmd = new SQLiteCommand("ALTER TABLE Commands ADD COLUMN 'SportActions' int DEFAULT 0", conn))
                             {
                                 cmd.ExecuteNonQuery();
                             }
                         }
-                        if (adminAdded)
+                        if (adminMissing)
                         {
                             using (SQLiteCommand cmd = new SQLiteCommand("ALTER TABLE Commands ADD COLUMN 'AdminActions' int DEFAULT 0", conn))
                             {

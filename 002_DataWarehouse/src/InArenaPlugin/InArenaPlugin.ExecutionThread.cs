@@ -81,14 +81,13 @@ namespace InArenaPlugin
                                             // on a later pass from being added twice.
                                             if (!PluginDB_CommandsToProcess.Exists((PluginDB_Command x) => x.Command_ID == Command_ID))
                                             {
-                                                PluginDB_Command item = new PluginDB_Command
+                                                PluginDB_CommandsToProcess.Add(new PluginDB_Command
                                                 {
                                                     Command_ID = Command_ID,
                                                     Command = (string)sQLiteDataReader["Command"],
                                                     IAV_ID = 0,
                                                     SE_ID = Convert.ToInt32(sQLiteDataReader["SE_ID"])
-                                                };
-                                                PluginDB_CommandsToProcess.Add(item);
+                                                });
                                             }
                                         }
                                     }
@@ -96,9 +95,9 @@ namespace InArenaPlugin
                                 sQLiteConnection.Close();
                             }
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
-                            Server_Logger.Error("DB Execution_Thread - Process LocalDB: " + ex2.ToString());
+                            Server_Logger.Error("DB Execution_Thread - Process LocalDB: " + ex.ToString());
                             Environment.Exit(-1);
                         }
                         // The LiveStats data is refreshed only when the list holds any command, so
@@ -108,8 +107,8 @@ namespace InArenaPlugin
                             Code.LS_DBManager.getInstance().updateFromLS_Database(MatchID);
                         }
                         int commandsPending = PluginDB_CommandsToProcess.Where((PluginDB_Command x) => !x.Processed).OrderBy((PluginDB_Command y) => y.Command_ID).Count()+1;
-                        System.Diagnostics.Stopwatch tTm = new System.Diagnostics.Stopwatch();
-                        tTm.Start();
+                        System.Diagnostics.Stopwatch progressTimer = new System.Diagnostics.Stopwatch();
+                        progressTimer.Start();
                         // Commands are run in ascending Command_ID order. Each one is marked
                         // Processed only after its handler returns.
                         foreach (PluginDB_Command pluginDB_Command in PluginDB_CommandsToProcess.Where((PluginDB_Command x) => !x.Processed).OrderBy((PluginDB_Command y) => y.Command_ID))
@@ -127,11 +126,11 @@ namespace InArenaPlugin
                             commandsPending--;
                             // While a batch runs, progress is reported at most once every 2.5
                             // seconds, with the remaining count and the current Command_ID.
-                            if (tTm.ElapsedMilliseconds > 2500)
+                            if (progressTimer.ElapsedMilliseconds > 2500)
                             {
                                 updateFeedStatus(FeedType.Backup, FeedStatus.Processing, commandsPending, pluginDB_Command.Command_ID);
                                 feedStatus = FeedStatus.Processing;
-                                tTm.Restart();
+                                progressTimer.Restart();
                             }
                             switch (pluginCommand.Command)
                             {
@@ -195,11 +194,11 @@ namespace InArenaPlugin
                                 // from it. MatchLoaded goes last.
                                 case "InitMatchInformation":
                                     PLG_ClearMatch(pluginDB_Command.Command_ID);
-                                    using (SQLiteConnection sQLiteConnection3 = new SQLiteConnection(DB_ConnectionString))
+                                    using (SQLiteConnection sQLiteConnection = new SQLiteConnection(DB_ConnectionString))
                                     {
-                                        sQLiteConnection3.OpenEncrypted();
-                                        ServerPluginMatch = FillInArenaMatchfromJSONLS(sQLiteConnection3, MatchID);
-                                        sQLiteConnection3.Close();
+                                        sQLiteConnection.OpenEncrypted();
+                                        ServerPluginMatch = FillInArenaMatchfromJSONLS(sQLiteConnection, MatchID);
+                                        sQLiteConnection.Close();
                                     }
                                     PLG_SetMatchComments(MatchID, pluginDB_Command.Command_ID, pluginDB_Command.IAV_ID, pluginDB_Command.SE_ID);
                                     PLG_SetMatchSetup(MatchID, pluginDB_Command.Command_ID, pluginDB_Command.IAV_ID, pluginDB_Command.SE_ID);
@@ -231,7 +230,7 @@ namespace InArenaPlugin
                             pluginDB_Command.Processed = true;
                             commandProcessed = pluginDB_Command.Command_ID;
                         }
-                        tTm.Stop();
+                        progressTimer.Stop();
                         // After a batch that handled at least one command, the last Command_ID
                         // processed is reported once, whether or not the throttle fired.
                         if (anycommandProcessed)
@@ -247,9 +246,9 @@ namespace InArenaPlugin
                             timeToMessages.Restart();
                         }
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        Server_Logger.Error("DB Execution_Thread: " + ex3.ToString());
+                        Server_Logger.Error("DB Execution_Thread: " + ex.ToString());
                         updateFeedStatus(FeedType.Backup, FeedStatus.Finished, 0, 0);
                         Environment.Exit(-1);
                     }
@@ -338,15 +337,15 @@ namespace InArenaPlugin
                     {
                         // Negative SE_IDs (-1) in the queue are lifted to 0 here, so the candidate
                         // is never below 1.
-                        int num = Plugin_Messages.Max((Plugin_Message x) => x.SE_ID);
-                        num = Math.Max(num, 0);
-                        if (num + 1 >= maxIDForNextMessage(_SE_ID))
+                        int highestSE_ID = Plugin_Messages.Max((Plugin_Message x) => x.SE_ID);
+                        highestSE_ID = Math.Max(highestSE_ID, 0);
+                        if (highestSE_ID + 1 >= maxIDForNextMessage(_SE_ID))
                         {
                             plugin_Message.SE_ID = -1;
                         }
                         else
                         {
-                            plugin_Message.SE_ID = num + 1;
+                            plugin_Message.SE_ID = highestSE_ID + 1;
                         }
                     }
                     Plugin_Messages.Add(plugin_Message);
@@ -496,7 +495,7 @@ namespace InArenaPlugin
         private static void PLG_UpdateCountdownStatus(int _commandID, int _IAV_ID, string clock, string countdownRunning)
         {
             ServerPluginMatch.matchstatus.clock = clock;
-            int result = 0;
+            int result;
             // A countdownRunning value that is not an integer is stored as 0.
             ServerPluginMatch.matchstatus.countdownRunning = ((!int.TryParse(countdownRunning, out result)) ? 0 : result);
             PLG_MessageEnqueMemory(_commandID, ServerPluginMatch.matchstatus, _IAV_ID, -1);
@@ -635,13 +634,13 @@ namespace InArenaPlugin
                         {
                             // A NULL Custom_Remarks cannot be cast to string and throws. Notes are
                             // split on '#', and empty pieces between separators are kept as notes.
-                            string text = (string)sQLiteDataReader["Custom_Remarks"];
-                            if (!text.Equals(""))
+                            string remarks = (string)sQLiteDataReader["Custom_Remarks"];
+                            if (!remarks.Equals(""))
                             {
-                                string[] array = text.Split('#');
-                                for (int i = 0; i < array.Length; i++)
+                                string[] notes = remarks.Split('#');
+                                for (int i = 0; i < notes.Length; i++)
                                 {
-                                    ServerPluginMatch.matchInfo.match_notes.Add(array[i]);
+                                    ServerPluginMatch.matchInfo.match_notes.Add(notes[i]);
                                 }
                             }
                         }

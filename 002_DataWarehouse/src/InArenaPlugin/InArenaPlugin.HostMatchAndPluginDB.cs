@@ -639,7 +639,7 @@ namespace InArenaPlugin
                 using (SQLiteConnection conn = new SQLiteConnection(Plugin_DB_ConnectionString))
                 {
                     conn.Open();
-                    string sql = "";
+                    string sql;
                     
                     // -1 means there is no previous match to move, so only the boundary is
                     // recorded.
@@ -689,7 +689,7 @@ namespace InArenaPlugin
                 using (SQLiteConnection conn = new SQLiteConnection(Plugin_DB_ConnectionString))
                 {
                     conn.Open();
-                    string sql = "";
+                    string sql;
 
                     // When the match id was changed, the commands are first moved back to the
                     // earlier id. Then the commands newer than the recorded boundary are deleted.

@@ -359,10 +359,10 @@ namespace InArenaPlugin
                     bool foundSetPosition = false;
                     // Every set row overwrites teamOnLeft, so the last row in Matches_Sets
                     // decides. A home position of 0 puts the home team on the left.
-                    foreach (Matches_Sets_Row dataReader in LS_DBManager.Matches_Sets)
+                    foreach (Matches_Sets_Row setRow in LS_DBManager.Matches_Sets)
                     {
                         foundSetPosition = true;
-                        ServerPluginMatch.matchstatus.teamOnLeft = (dataReader.HomeTeamPosition == 0) ? PlugIn_DB_Library.getHomeTeamId(ServerPluginMatch) : PlugIn_DB_Library.getGuestTeamId(ServerPluginMatch);
+                        ServerPluginMatch.matchstatus.teamOnLeft = (setRow.HomeTeamPosition == 0) ? PlugIn_DB_Library.getHomeTeamId(ServerPluginMatch) : PlugIn_DB_Library.getGuestTeamId(ServerPluginMatch);
                     }
 
                     // The Matches starting side is used only when there are no set rows yet, such
@@ -418,9 +418,9 @@ namespace InArenaPlugin
             }
             // The team objects are rebuilt after the line-up is applied. The set number returned
             // by setLineUp is stamped on them so displays know which set the line-up belongs to.
-            DataObjects.Teams tmp = setIaTeams(ServerPluginMatch);
-            tmp.gameSet = currGameSet;
-            PLG_MessageEnqueMemory(_commandID, tmp , _IAV_ID, _SE_ID);
+            DataObjects.Teams lineUpTeams = setIaTeams(ServerPluginMatch);
+            lineUpTeams.gameSet = currGameSet;
+            PLG_MessageEnqueMemory(_commandID, lineUpTeams , _IAV_ID, _SE_ID);
 
         }
 

@@ -243,9 +243,7 @@ namespace InArenaPlugin
                                                             // Teams messages from before the first set (gameSet
                                                             // 0 or less) are never given an ID here, matching
                                                             // the filter used when sending.
-                                                            bool isAfterPreGame = ((DataObjects.Teams)message.IA_Message).gameSet > 0;
-
-                                                            isValidMessage = isAfterPreGame;
+                                                            isValidMessage = ((DataObjects.Teams)message.IA_Message).gameSet > 0;
                                                         }
                                                         else
                                                             isValidMessage = true;
@@ -680,19 +678,17 @@ namespace InArenaPlugin
             Server_Logger.Info("SE_Thread - Canceled");
         }
 
-        private static List<string> getAdditionalQualifiers(DataObjects.Action iA_Message)
+        private static List<string> getAdditionalQualifiers(DataObjects.Action action)
         {
             // Only the gameSet start action carries extra qualifiers, which are read from the
             // database for that set. Every other action returns null.
-            if ((iA_Message.actionType != "gameSet") ||
-                (iA_Message.subType != "start")
+            if ((action.actionType != "gameSet") ||
+                (action.subType != "start")
                 )
                 return null;
 
-            List<string> output = PlugIn_DB_Library.getLiberoInformationFromDB(ServerPluginMatch
-                                    , iA_Message.gameSet);
-
-            return output;
+            return PlugIn_DB_Library.getLiberoInformationFromDB(ServerPluginMatch
+                                    , action.gameSet);
         }
 
         private static void PluginDB_ResetSEMessagesForResending(int matchID, int requested_SE_id)
@@ -761,10 +757,8 @@ namespace InArenaPlugin
 
                 if (ServerPluginMatch.TeamsToUpdate)
                 {
-                    DataObjects.Teams iA_teams = setIaTeams(ServerPluginMatch);
-
                     PLG_MessageEnqueMemory(_commandID,
-                        iA_teams, 0, _SE_ID);
+                        setIaTeams(ServerPluginMatch), 0, _SE_ID);
                     ServerPluginMatch.TeamsToUpdate = false;
                 }
             }
