@@ -120,7 +120,6 @@ internal class PlugIn_SE_Library
 			
 			string fakemtahch_filename = "c:\\temp\\ALTAVAN_fakematch.txt";
 
-			SE_PrematchInfo selist = null;
 			string content = response.Content;
 
 			// When this local file exists, its JSON is used in place of the response body, and
@@ -129,17 +128,17 @@ internal class PlugIn_SE_Library
 			{
 				content = getJsonStringFromFile(fakemtahch_filename);
 			}
-			selist = JsonConvert.DeserializeObject<SE_PrematchInfo>(content, jsonSerializerSettings);
+			SE_PrematchInfo prematchInfo = JsonConvert.DeserializeObject<SE_PrematchInfo>(content, jsonSerializerSettings);
 
 			// Only codes 200 and 400 are handled. Any other meta code falls through to the final
 			// return null with ErrorMSG left as the caller passed it. A null or unparsable body
 			// throws and is reported through the catch.
-			switch (selist.response.meta.code)
+			switch (prematchInfo.response.meta.code)
 			{
 				case 200:
 					ErrorMSG = "";
 					RAWDATA = content;
-					return selist.response.data;
+					return prematchInfo.response.data;
 				case 400:
 					ErrorMSG = "ERROR: Invalid Match Key.";
 					return null;
@@ -147,7 +146,7 @@ internal class PlugIn_SE_Library
 		}
 		catch (Exception ex)
 		{
-			// Any failure, including a null selist or a missing response or meta object, ends here
+			// Any failure, including a null prematchInfo or a missing response or meta object, ends here
 			// with a generic message. The details are only in the log.
 			_Logger.Error("DATA:" + ex.ToString() + ".");
 			
@@ -322,9 +321,9 @@ internal class PlugIn_SE_Library
 			}
 
 			// Get Elapsed Seconds, with their fraction.
-			double elapsedTicks = (DateTime.Now.Ticks - now) / 10000000.0;
+			double elapsedSeconds = (DateTime.Now.Ticks - now) / 10000000.0;
 
-			_Logger.Info("Seconds Elapsed: " + elapsedTicks.ToString());
+			_Logger.Info("Seconds Elapsed: " + elapsedSeconds.ToString());
 
 			// Get Size of Files (2MB)
 			long size = response.Content.Length;
@@ -332,10 +331,10 @@ internal class PlugIn_SE_Library
 			// Calculate Mbps
 			float Mbps = 0;
 
-			if (elapsedTicks > 0)
+			if (elapsedSeconds > 0)
 			{
 				// Example: 2,097,152 chars in 0.5 s gives 4,194,304 * 8 / 1024 / 1024 = 32 Mbps.
-				Mbps = (float)((size / (elapsedTicks)) * 8) / 1024 / 1024;
+				Mbps = (float)((size / (elapsedSeconds)) * 8) / 1024 / 1024;
 			}
 
 			_Logger.Info("Mbps: " + Mbps.ToString());
@@ -403,15 +402,15 @@ internal class PlugIn_SE_Library
 
 					if (m.Success)
 					{
-						dynamic search = JsonConvert.DeserializeObject(m.ToString());
+						dynamic healthResponse = JsonConvert.DeserializeObject(m.ToString());
 
 						// healthcheck must hold at least two entries. The first must carry "php"
 						// and the second "cache", both equal to "pass". Any other shape throws and
 						// is logged, and result stays false.
-						if (search.healthcheck.Count > 1)
+						if (healthResponse.healthcheck.Count > 1)
 						{
-							result = search.healthcheck[0].php.Value.Equals("pass")
-								&& search.healthcheck[1].cache.Value.Equals("pass");
+							result = healthResponse.healthcheck[0].php.Value.Equals("pass")
+								&& healthResponse.healthcheck[1].cache.Value.Equals("pass");
 						}
 
 					}
@@ -530,16 +529,16 @@ internal class PlugIn_SE_Library
 
 
 			// Get Elapsed Seconds, with their fraction.
-			double elapsedTicks = (DateTime.Now.Ticks - now) / 10000000.0;
+			double elapsedSeconds = (DateTime.Now.Ticks - now) / 10000000.0;
 
 
 			// Calculate Mbps
 			float Mbps = 0;
 
-			if (elapsedTicks > 0)
+			if (elapsedSeconds > 0)
 			{
 				// The same arithmetic as the download test.
-				Mbps = (float)((size / (elapsedTicks)) * 8) / 1024 / 1024;
+				Mbps = (float)((size / (elapsedSeconds)) * 8) / 1024 / 1024;
 			}
 
 			if (Mbps >= 1)

@@ -285,7 +285,7 @@ internal class PlugIn_SE_PublishAPI_Library
                 myTeam.Detail.TeamNickname = IA_Team.detail.teamNickname;
                 myTeam.Detail.TeamCode = IA_Team.detail.teamCode;
                 myTeam.Detail.IsExhibition = IA_Team.detail.isExhibitiongame == EnumTrueFalse.TRUE;
-                myTeam.Detail.IsHomeCompetitor = (bool?)(IA_Team.detail.isHomeCompetitor == EnumTrueFalse.TRUE);
+                myTeam.Detail.IsHomeCompetitor = IA_Team.detail.isHomeCompetitor == EnumTrueFalse.TRUE;
 
                 //Players
                 List<DataWarehouse.LiveStream.DataContracts.Player> players = new List<DataWarehouse.LiveStream.DataContracts.Player>();
@@ -492,8 +492,8 @@ internal class PlugIn_SE_PublishAPI_Library
                 String strSeconds = clock.ToString("ss");
                 // "ff" gives hundredths of a second, so the last field has two digits, not
                 // milliseconds.
-                String strMilliSeconds = clock.ToString("ff");
-                SE_Action.Clock = strMinutes + ':' + strSeconds + ':' + strMilliSeconds;
+                String strHundredths = clock.ToString("ff");
+                SE_Action.Clock = strMinutes + ':' + strSeconds + ':' + strHundredths;
 
 
             }
@@ -591,15 +591,15 @@ internal class PlugIn_SE_PublishAPI_Library
             // message.
             if (IA_Action.edited != DateTime.MinValue)
             {
-                SE_Action.EditedUtc = (DateTime?)IA_Action.edited;
+                SE_Action.EditedUtc = IA_Action.edited;
             }
             if (IA_Action.inserted != DateTime.MinValue)
             {
-                SE_Action.InsertedUtc = (DateTime?)IA_Action.inserted;
+                SE_Action.InsertedUtc = IA_Action.inserted;
             }
             if (IA_Action.deleted != DateTime.MinValue)
             {
-                SE_Action.DeletedUtc = (DateTime?)IA_Action.deleted;
+                SE_Action.DeletedUtc = IA_Action.deleted;
             }
             
             
