@@ -22,7 +22,7 @@ public class PlugIn_DB_Library
 
     // Extra actions made from one code row are numbered 20000000 + actionNumber + n, the range the
     // delete handling retracts together with the row (the sender sends them with id 0).
-    private const int RELATED_ACTION_BASE = 20000000;
+    internal const int RELATED_ACTION_BASE = 20000000;
     private const int OPERATION_UPDATE = 1;
 
     public const string NullValue = "null";

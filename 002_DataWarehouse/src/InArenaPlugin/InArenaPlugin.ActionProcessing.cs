@@ -419,7 +419,7 @@ namespace InArenaPlugin
                             }
 
                             // Remove MatchStatus+Ball_position if they are the lasts sent
-                            DataObjects.Action ball_position = ServerPlugin_ActionList.FindLast(x => x.actionNumber == 20000000 + actionNumber);
+                            DataObjects.Action ball_position = ServerPlugin_ActionList.FindLast(x => x.actionNumber == PlugIn_DB_Library.RELATED_ACTION_BASE + actionNumber);
                             if (ball_position != null)
                             {
                                 ball_position.origMessageId = ball_position.messageId;
@@ -438,7 +438,7 @@ namespace InArenaPlugin
                                 PLG_MessageEnqueMemory(_commandID, ball_position, _IAV_ID, _SE_ID);
                             }
 
-                            DataObjects.Action match_action = ServerPlugin_ActionList.FindLast(x => x.actionNumber == 20000000 + actionNumber + 1);
+                            DataObjects.Action match_action = ServerPlugin_ActionList.FindLast(x => x.actionNumber == PlugIn_DB_Library.RELATED_ACTION_BASE + actionNumber + 1);
                             if (match_action != null)
                             {
                                 match_action.origMessageId = match_action.messageId;
@@ -457,7 +457,7 @@ namespace InArenaPlugin
                             }
 
 
-                            DataObjects.Action match_action_ball_position = ServerPlugin_ActionList.FindLast(x => x.actionNumber == 20000000 + actionNumber + 2);
+                            DataObjects.Action match_action_ball_position = ServerPlugin_ActionList.FindLast(x => x.actionNumber == PlugIn_DB_Library.RELATED_ACTION_BASE + actionNumber + 2);
                             if (match_action_ball_position != null)
                             {
                                 match_action_ball_position.origMessageId = match_action_ball_position.messageId;

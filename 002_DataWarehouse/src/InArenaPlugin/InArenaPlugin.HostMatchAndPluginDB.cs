@@ -120,9 +120,7 @@ namespace InArenaPlugin
                                 ServerPluginMatch.matchInfo.venue.suburb = (string)rdr["City"];
                                 ServerPluginMatch.matchInfo.venue.country = (string)rdr["Country"];
 
-                                // The int is boxed and then unboxed to Gender. This works only
-                                // while Gender has int as its underlying type.
-                                ServerPluginMatch.matchInfo.competition.gender = (Gender)(object)Convert.ToInt32(rdr["GenderType"]);
+                                ServerPluginMatch.matchInfo.competition.gender = (Gender)Convert.ToInt32(rdr["GenderType"]);
 
                                 if (!rdr.IsDBNull(rdr.GetOrdinal("ConferenceGame")))
                                     ServerPluginMatch.matchInfo.match.inConference = (InConference)Enum.ToObject(typeof(InConference), Convert.ToBoolean(rdr["ConferenceGame"]));

@@ -217,7 +217,7 @@ namespace InArenaPlugin
 						MatchMismatch wrongReceived = new MatchMismatch();
 						wrongReceived.identification = originalPlayers[i].familyName + " " + originalPlayers[i].firstName + " (" + TeamName + ")";
 						wrongReceived.server_value = PlugIn_DB_Library.GetValueOrNull(originalPlayers[i].role.ToString() ?? "");
-						wrongReceived.local_value = PlugIn_DB_Library.GetValueOrNull(currentPerson.role.ToString() ?? "");;
+						wrongReceived.local_value = PlugIn_DB_Library.GetValueOrNull(currentPerson.role.ToString() ?? "");
 						wrongReceived.property_name = "Player Role";
 						match_Mismatch_List.Add(wrongReceived);
 					}
@@ -291,7 +291,7 @@ namespace InArenaPlugin
 							MatchMismatch wrongReceived = new MatchMismatch();
 							wrongReceived.identification = originalStaff[i].familyName + " " + originalStaff[i].firstName + " (" + TeamName + ")";
 							wrongReceived.server_value = PlugIn_DB_Library.GetValueOrNull(originalStaff[i].nationalityCode);
-							wrongReceived.local_value = PlugIn_DB_Library.GetValueOrNull(currentPerson.nationalityCode);;
+							wrongReceived.local_value = PlugIn_DB_Library.GetValueOrNull(currentPerson.nationalityCode);
 							wrongReceived.property_name = "Team Staff Nationality code";
 
 							match_Mismatch_List.Add(wrongReceived);
@@ -424,7 +424,7 @@ namespace InArenaPlugin
 				if (res == null) // check if the person isn't on the server data
 				{
 					MatchMismatch wrongReceived = new MatchMismatch();
-					wrongReceived.identification = currentOperators[i].familyName + " " + currentOperators[i].firstName; ;
+					wrongReceived.identification = currentOperators[i].familyName + " " + currentOperators[i].firstName;
 					wrongReceived.server_value = PlugIn_DB_Library.GetValueOrNull("null");
 					wrongReceived.local_value = currentOperators[i].familyName + " " + currentOperators[i].firstName;
 					wrongReceived.property_name = "Operator";

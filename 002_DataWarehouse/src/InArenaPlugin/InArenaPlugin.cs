@@ -725,7 +725,7 @@ namespace InArenaPlugin
 
                 infoitem = new DeviceInformation();
                 infoitem.item = "IP_ADDRESS";
-                infoitem.value = localdiagnosticInfo.LocalIPAddress; ;
+                infoitem.value = localdiagnosticInfo.LocalIPAddress;
                 results_info.deviceinformation.Add(infoitem);
 
                 infoitem = new DeviceInformation();
